@@ -31,7 +31,7 @@ namespace Eldelin
             {
                 // "-logfiles=N" overrides the default of 20 kept files; a value below 2 makes the
                 // constructor throw.
-                if (EldelinCommandLine.Get("logfiles=") != null && Utils.TryParseInt(EldelinCommandLine.Get("logfiles="), out var i))
+                if (EldelinCommandLine.Get("logfiles") != null && Utils.TryParseInt(EldelinCommandLine.Get("logfiles"), out var i))
                 {
                     return i;
                 }

@@ -99,7 +99,7 @@ namespace Eldelin
                                     }
                                     cb_result(result);
                                 },
-                                UserAgent: _useragent);
+                                useragent: _useragent);
             }
         }
 
@@ -130,8 +130,8 @@ namespace Eldelin
                                }
                                cb_result(result);
                            },
-                           contentType: "application/x-www-form-urlencoded",
-                           UserAgent: _useragent);
+                           content_type: "application/x-www-form-urlencoded",
+                           useragent: _useragent);
             }
         }
 

@@ -15,7 +15,7 @@ namespace Eldelin.SOOD
     {
         public delegate void MessageReceivedDelegate(IPAddress ip, Dictionary<string, string> p, Action<Dictionary<string, string>> RespondCallback);
         public event MessageReceivedDelegate MessageReceived;
-        static Logger Log = new Logger("SOOD", logDebug:"zalsabex.debug.sood_debug", logTagsDisabled: new[] { "soodtrace", "sooddebug" });
+        static Logger Log = new Logger("SOOD", bit:"zalsabex.debug.sood_debug", debugflags: new[] { "soodtrace", "sooddebug" });
         static object _singletonlock = new object();
         static HashSet<Timer> timers = new HashSet<Timer>();
 

@@ -1,0 +1,4 @@
+namespace Eldelin
+{
+    public delegate void Callback<T>(T arg);
+}

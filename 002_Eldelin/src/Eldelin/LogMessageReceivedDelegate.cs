@@ -1,0 +1,6 @@
+using System.Net;
+
+namespace Eldelin
+{
+    public delegate void LogMessageReceivedDelegate(LogMessage msg, IPAddress sourceip);
+}

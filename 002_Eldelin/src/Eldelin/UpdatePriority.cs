@@ -1,0 +1,12 @@
+namespace Eldelin
+{
+    /// <summary>
+    /// The update server's "priority=" value.
+    /// </summary>
+    public enum UpdatePriority
+    {
+        Optional,
+        Recommended,
+        Mandatory,
+    }
+}
