@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Security.Cryptography;
 using Base;
-using Grauniad;
 
 namespace Eldelin
 {

@@ -6,7 +6,6 @@ using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using Base;
-using Zalsabex.Base;
 
 using TagStuff = Base.MultiDictionary<string, string>;
 

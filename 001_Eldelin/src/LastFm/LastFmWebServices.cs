@@ -217,7 +217,7 @@ namespace Eldelin.LastFm {
 
             var dest = usepost ? rooturl : rooturl + "?" + url.ToString();
             return EasyHttp.QueryAsync(
-                usepost ? EasyHttp.HttpMethod.POST : EasyHttp.HttpMethod.GET,
+                usepost ? EasyHttp.HttpMethod.Post : EasyHttp.HttpMethod.Get,
                 new EasyHttp.Params {
                     Url = dest,
                     UserAgent = UserAgentStrings.ZalsabexExternal,

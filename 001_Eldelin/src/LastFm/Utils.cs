@@ -25,6 +25,9 @@ namespace Eldelin.LastFm {
         public static NullDate GetNodeDate(XmlTextReader xr) {
             NullDate dt = new NullDate();
             string str = GetNodeText(xr);
+            if (str != null && DateTime.TryParse(str, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var d)) {
+                dt.Year = d.Year; dt.Month = d.Month; dt.Day = d.Day;
+            }
             return dt;
         }
 

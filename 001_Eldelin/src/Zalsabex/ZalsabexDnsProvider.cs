@@ -7,7 +7,7 @@ using System.Threading;
 using System.Diagnostics;
 using DnsClient;
 using DnsClient.Protocol;
-using Base.EasyHttp;
+using static Base.EasyHttp;
 using Base;
 
 namespace Zalsabex
