@@ -5,7 +5,7 @@
 set -euo pipefail
 cd "$(dirname "$0")/.."
 root=$PWD
-ns=eldelin-test
+ns=${ELDELIN_TEST_NS:-eldelin-test}
 names=(ws.audioscrobbler.com api.imgur.com imgur-apiv3.p.rapidapi.com graph.facebook.com bits.vendor.example)
 
 # 1. Build outside the namespace: restore needs the package registries.
