@@ -381,7 +381,7 @@ namespace Eldelin
 			if (OriginalPath != null)
 				tags.Replace("ORIGINALPATH", OriginalPath);
 			if (IsSingle != null)
-				tags.Replace("ISSINGLE", "1");
+				tags.Replace("ISSINGLE", IsSingle.Value ? "1" : "0");
 			if (IsLive != null)
 				tags.Replace("LIVE", IsLive.Value ? "1" : "0");
 			if (IsBootleg != null)
@@ -389,11 +389,11 @@ namespace Eldelin
 			if (IsCompilation != null)
 				tags.Replace("ISCOMPILATION", "1");
 			if (IsExtendedPlay != null)
-				tags.Replace("ISEXTENDEDPLAY", "1");
+				tags.Replace("ISEXTENDEDPLAY", IsExtendedPlay.Value ? "1" : "0");
 			if (IsSoundtrack != null)
-				tags.Replace("ISSOUNDTRACK", "1");
+				tags.Replace("ISSOUNDTRACK", IsSoundtrack.Value ? "1" : "0");
             if (IsPrimaryVersion != null)
-                tags.Replace("ISPRIMARYVERSION", "1");
+                tags.Replace("PRIMARYVERSION", IsPrimaryVersion.Value ? "1" : "0");
 			if (ImageFileKeys.Count > 0)
 				tags.Replace("IMAGEFILEKEYS", string.Join("|", ImageFileKeys.Select(x => x.Encode()).ToArray()));
 			if (ImageUrls.Count > 0)
@@ -1317,7 +1317,7 @@ namespace Eldelin
                 // "x [y]".
                 var r = Regex.Match(val.Trim(),veryNewStandard);
                 if (r.Success) {
-                    var firstPart = r.Groups[1].ToString();
+                    var firstPart = r.Groups[1].ToString().Trim();
                     var secondPart = r.Groups[2].ToString();
                     var tmclart = 
                         @"([^\[]+)\[([^\]]+)\]";
@@ -1378,7 +1378,7 @@ namespace Eldelin
 
             // When several keys are present, the last value read wins for the product code,
             // catalog number, ISRC, country, dates and location.
-            foreach (var val in tags.GetValues(new []{"BARCODE", "UPC", "EAN/UPN"}))
+            foreach (var val in tags.GetValues(new []{"BARCODE", "UPC", "EAN/UPN", "PRODUCTCODE"}))
             {
                 ProductCode = val;
             }
@@ -1451,7 +1451,7 @@ namespace Eldelin
 				IsPodcast = true;
 			}
 
-			if (tags.ContainsKey("PCSp") || _TryGetValue (tags, "TCON") == "Literature" || tags.ContainsKey("ISAUDIOBOOK")) {
+			if (tags.ContainsKey("PCSP") || _TryGetValue (tags, "TCON") == "Literature" || tags.ContainsKey("ISAUDIOBOOK")) {
 				IsMusic = false;
 				IsAudioBook = true;
 			}

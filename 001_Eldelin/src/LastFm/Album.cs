@@ -55,9 +55,11 @@ namespace Eldelin.LastFm {
                         var imageSize = (Size)Enum.Parse(typeof(Size), xr["size"]);
 
                         // The first image is always taken; later ones replace it only when
-                        // strictly larger, so with medium then small the medium stays.
+                        // strictly larger, so with medium then small the medium stays. The text is
+                        // read either way, which moves the reader past the element.
+                        var image = Utils.GetNodeText(xr);
                         if (Image == null || imageSize > ImageSize) {
-                            Image = Utils.GetNodeText(xr);
+                            Image = image;
                             ImageSize = imageSize;
                         }
                         break;

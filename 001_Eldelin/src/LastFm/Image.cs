@@ -24,16 +24,18 @@ namespace Eldelin.LastFm {
                             try {
                                 var size = (Size)Enum.Parse(typeof(Size), xr["name"]);
 
+                                // Reading the text moves the reader past the size element.
+                                var url = Utils.GetNodeText(xr);
                                 if (Url == null || size > ImageSize) {
-                                    Url = Utils.GetNodeText(xr);
+                                    Url = url;
                                     ImageSize = size;
                                 }
                             } catch (System.Exception e) {
                                 Debug.WriteWarning("while parsing lastfm image: " + e);
+                                // The unread element is skipped, so the reader always advances
+                                // one element per pass.
+                                xr.Skip();
                             }
-                            // The size element is skipped even when it was read, so the reader
-                            // always advances one element per pass.
-                            xr.Skip();
                         }
                         // Leaves the sizes end element so the outer loop sees the next sibling.
                         xr.Read(); // Move past end element

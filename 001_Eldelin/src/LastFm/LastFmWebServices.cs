@@ -247,6 +247,7 @@ namespace Eldelin.LastFm {
                         if(xr.Name == "error") {
                             throw new LastFmException(Convert.ToInt32(xr["code"]), xr.ReadInnerXml().Trim());
                         }
+                        xr.Skip();
                     }
                     return null;
                 }
