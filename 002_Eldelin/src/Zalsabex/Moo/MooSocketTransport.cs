@@ -24,13 +24,10 @@ namespace Zalsabex.Moo {
         int     _readoff;
         int     _readcount;
 
-        /// <summary>
-        /// max_message_size is not applied here; set MaxMessageSize to give parser and formatter a
-        /// limit.
-        /// </summary>
         public MooSocketTransport(Socket socket, int? max_message_size = null)
         {
             _socket = socket;
+            if (max_message_size.HasValue) MaxMessageSize = max_message_size.Value;
         }
 
         public int ReadBufferSize {
