@@ -431,9 +431,6 @@ namespace Eldelin
                 return "";
             }
 
-            // These patterns are aliases.
-            var replacement = name.ToLowerInvariant().Replace(" nr.", " no.").Replace(" nr ", " no ");
-
             if (name.EndsWith(")"))
             {
                 var pos = name.LastIndexOf('(');
@@ -462,6 +459,9 @@ namespace Eldelin
             {
                 name = name.Trim();
             }
+
+            // These patterns are aliases.
+            var replacement = name.ToLowerInvariant().Replace(" nr.", " no.").Replace(" nr ", " no ");
 
             foreach (var c in replacement)
             {
@@ -525,8 +525,7 @@ namespace Eldelin
                     r = ' ';
                 }
 
-                // Lowercasing happens per char before folding. Unlike DefaultWorkMergeKey, the key
-                // is built from the trimmed name itself.
+                // Lowercasing happens per char before folding.
                 r = Char.ToLowerInvariant(r);
 
                 // then remove whitespace
@@ -576,7 +575,7 @@ namespace Eldelin
 
         /// <summary>
         /// Builds a sort key. Leading punctuation is kept. Later punctuation becomes a space and is
-        /// collected into a suffix, so "a.b" sorts as "ab ." and the punctuation only breaks ties.
+        /// collected into a suffix, so "a.b" sorts as "a b ." and the punctuation only breaks ties.
         /// A leading "the " is moved to the end, and an empty result becomes "_" so the key is
         /// never empty.
         /// </summary>

@@ -122,9 +122,9 @@ namespace Eldelin
                 }
                 else
                 {
-                    // Non-ASCII filter characters are compatibility-normalized so they compare the
+                    // Non-ASCII filter characters are compatibility-decomposed so they compare the
                     // same way as haystacks that MatchKeyTextFilter normalizes.
-                    string normalized = c.ToString().Normalize(NormalizationForm.FormKC);
+                    string normalized = c.ToString().Normalize(NormalizationForm.FormKD);
 
                     regexbuilder.Append(Regex.Escape(normalized));
                     if (i != textfilter.Length)
@@ -145,9 +145,10 @@ namespace Eldelin
                 return false;
             }
 
-            // The haystack is normalized to FormKC before matching. The Fast variant skips that
-            // and expects a key that has already been normalized.
-            return keytextfilter.Match(any_string.Normalize(NormalizationForm.FormKC)).Success;
+            // The haystack is decomposed (FormKD) before matching, so accents become the combining
+            // marks the pattern allows. The Fast variant skips that and expects a key that has
+            // already been normalized.
+            return keytextfilter.Match(any_string.Normalize(NormalizationForm.FormKD)).Success;
         }
 
         public static bool MatchKeyTextFilterFast(Regex keytextfilter, string filterkey)

@@ -22,7 +22,7 @@ namespace Eldelin
 		
 		public override string ToString()
 		{
-			return "(" + _first.ToString() + ", " + _second.ToString() + "," + _third.ToString() + ")";
+			return "(" + _first.ToString() + ", " + _second.ToString() + ", " + _third.ToString() + ")";
 		}
 	}
 }

@@ -43,9 +43,11 @@ namespace Eldelin
                 {
                     bool match = true;
 
-                    for (int j = 0; j < innerstring.Length; ++j)
+                    // k walks outerstring apart from j: a ligature takes two chars of innerstring,
+                    // a combining mark none.
+                    for (int j = 0, k = i; j < innerstring.Length; ++j, ++k)
                     {
-                        if (j + i >= outerstring.Length)
+                        if (k >= outerstring.Length)
                         {
                             match = false;              // ran off the end
                             break;
@@ -53,7 +55,7 @@ namespace Eldelin
 
                         char seekchar = innerstring[j];
                         char nextchar = j == innerstring.Length-1 ? '\0' : innerstring[j+1];
-                        char substr_ch = _char_ToLower(outerstring[j+i]);
+                        char substr_ch = _char_ToLower(outerstring[k]);
 
                         if (substr_ch < 128)  // common case
                         {
@@ -66,7 +68,10 @@ namespace Eldelin
                         }
 
                         if (substr_ch >= 768 && substr_ch < 1024)
+                        {
+                            --j;
                             continue;
+                        }
 
                         switch (seekchar)  // could use a bigass table here, but really needs if to determine which one to use (or maybe not).  it's just constant time anyway, since we're doing case insensitive.
                         {

@@ -97,14 +97,14 @@ namespace Eldelin
         {
             get {
                 // Picks a 10-port block by app name and modifier; an empty modifier means
-                // production, "dev" means dev, anything else "other".
+                // production, "-dev" (as in "Zalsabex-dev") means dev, anything else "other".
                 if (Base.Utils.AppName.ToLowerInvariant() == "zalsabex")
                 {
                     if (string.IsNullOrWhiteSpace(Base.Utils.AppNameModifier))
                     {
                         return ZalsabexProductionPortRange;
                     }
-                    else if (Base.Utils.AppNameModifier.ToLowerInvariant() == "dev")
+                    else if (Base.Utils.AppNameModifier.ToLowerInvariant() == "-dev")
                     {
                         return ZalsabexDevPortRange;
                     }
@@ -119,7 +119,7 @@ namespace Eldelin
                     {
                         return ZalsabexServerProductionPortRange;
                     }
-                    else if (Base.Utils.AppNameModifier.ToLowerInvariant() == "dev")
+                    else if (Base.Utils.AppNameModifier.ToLowerInvariant() == "-dev")
                     {
                         return ZalsabexServerDevPortRange;
                     }
