@@ -21,10 +21,25 @@ namespace Base
         {
             return JSON.JsonEncode(this);
         }
+
+        /// <summary>
+        /// The same text: Bit.Set compares values by it, and the logs show it.
+        /// </summary>
+        public override string ToString()
+        {
+            return JSON.JsonEncode(this);
+        }
     }
 
+    /// <summary>
+    /// A JSON array; like JDictionary, its string form is its JSON text.
+    /// </summary>
     public class JList : List<object>
     {
+        public override string ToString()
+        {
+            return JSON.JsonEncode(this);
+        }
     }
 
     /// <summary>

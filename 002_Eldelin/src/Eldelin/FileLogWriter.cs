@@ -69,7 +69,6 @@ namespace Eldelin
             // An existing log from an earlier run is rolled at startup, so each run begins a fresh
             // file.
             if(File.Exists(_path)) {
-                _logsize = new FileInfo(_path).Length;
                 _Roll();
             }
         }

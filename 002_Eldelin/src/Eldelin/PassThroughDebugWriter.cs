@@ -60,10 +60,10 @@ namespace Eldelin
         /// </summary>
         public static void PassThroughToDebugLog(string prefix, Stream stream)
         {
+            // An unprefixed line goes to the level of the line before it (Trace at first).
+            _logger lastlogger = Debug.WriteTrace;
             Utils.DumpProcessStreamLongRunning(stream, delegate(string line)
                 {
-                    // Set fresh for each line, so an unprefixed line always goes to Trace.
-                    _logger lastlogger = Debug.WriteTrace;
                     line = line.Trim();
                     // Blank lines and lines of only whitespace are dropped.
                     if (line == "")
