@@ -21,10 +21,25 @@ namespace Base
         {
             return JSON.JsonEncode(this);
         }
+
+        /// <summary>
+        /// The JSON text, so that two objects with the same content read as equal (Bit.Set).
+        /// </summary>
+        public override string ToString()
+        {
+            return JSON.JsonEncode(this);
+        }
     }
 
     public class JList : List<object>
     {
+        /// <summary>
+        /// The JSON text, so that two lists with the same content read as equal (Bit.Set).
+        /// </summary>
+        public override string ToString()
+        {
+            return JSON.JsonEncode(this);
+        }
     }
 
     /// <summary>

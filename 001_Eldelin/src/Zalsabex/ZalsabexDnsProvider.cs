@@ -24,9 +24,23 @@ namespace Zalsabex
             public DateTime Expiration { get; set; }
         }
 
-        private static NameServer[] PublicNameServers()
+        /// <summary>
+        /// The servers that the bit lists (each "ip[:port]", port 53 when none is given), else the
+        /// four public servers.
+        /// </summary>
+        private static NameServer[] PublicNameServers(Eldelin.Bit servers)
         {
             var l = new List<NameServer>();
+            JList list = servers.GetJList(null);
+            if (list != null)
+            {
+                foreach (string s in list)
+                {
+                    IPEndPoint ep = IPEndPoint.Parse(s);
+                    l.Add(new NameServer(ep.Address, ep.Port == 0 ? NameServer.DefaultPort : ep.Port));
+                }
+                return l.ToArray();
+            }
             l.Add(NameServer.GooglePublicDns);
             l.Add(NameServer.GooglePublicDns2);
             l.Add(NameServer.Cloudflare);
@@ -46,7 +60,7 @@ namespace Zalsabex
         /// Answers from the public servers are cached by the client for at least five minutes, even
         /// when the record TTL is shorter.
         /// </summary>
-        private readonly LookupClient _publicLookup = new LookupClient(new LookupClientOptions(PublicNameServers()) { Timeout = DnsQueryTimeout, MinimumCacheTimeout = TimeSpan.FromMinutes(5) });
+        private readonly LookupClient _publicLookup;
         private Eldelin.Bit _bit_dns_enable_ipv4_preference;
         private Eldelin.Bit _bit_dns_enable_ipv4_preference_dotnet;
 
@@ -59,6 +73,7 @@ namespace Zalsabex
 
             _bit_dns_enable_ipv4_preference = Eldelin.Bits.Get("zalsabex.base.dns_enable_ipv4_preference");
             _bit_dns_enable_ipv4_preference_dotnet = Eldelin.Bits.Get("zalsabex.base.dns_enable_ipv4_preference_dotnet");
+            _publicLookup = new LookupClient(new LookupClientOptions(PublicNameServers(Eldelin.Bits.Get("zalsabex.base.dns_public_servers"))) { Timeout = DnsQueryTimeout, MinimumCacheTimeout = TimeSpan.FromMinutes(5) });
 
             try
             {
