@@ -2,7 +2,6 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using Base;
 using Eldelin.JSONExtensions;
 using Xunit;
@@ -49,6 +48,8 @@ namespace Eldelin.Tests
             public void WriteCritical(string s) { Enqueue(s); }
         }
 
+        const string EasyHttpBit = "zalsabex.base.service_proxy_base_uses_easyhttp";
+
         readonly HttpEchoServer _server = new HttpEchoServer();
         readonly MusicService _service;
         readonly object _savedbit;
@@ -57,29 +58,19 @@ namespace Eldelin.Tests
         public ServiceProxyBaseTests()
         {
             _service = new MusicService(_server.Url);
-            _bitwasset = Bits.Get("zalsabex.base.service_proxy_base_uses_easyhttp").TryGetObject(out _savedbit);
+            _bitwasset = Bits.Get(EasyHttpBit).TryGetObject(out _savedbit);
         }
 
         public void Dispose()
         {
-            _Bit(_bitwasset ? "Set" : "Unset", _bitwasset ? new[] { _savedbit } : null);
+            TestBits.Set(EasyHttpBit, _savedbit, unset: !_bitwasset);
             Log.Init(null);
             _server.Dispose();
         }
 
-        /// <summary>
-        /// Bits come from the registry cache, the command line and the bits server, each read once
-        /// per process; a test sets the bit through the internal setter that those use.
-        /// </summary>
-        static void _Bit(string method, object[] args)
-        {
-            typeof(Bit).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic)
-                .Invoke(Bits.Get("zalsabex.base.service_proxy_base_uses_easyhttp"), args);
-        }
-
         static T Call<T>(bool easyhttp, Action<Action<T>> start)
         {
-            _Bit("Set", new object[] { easyhttp });
+            TestBits.Set(EasyHttpBit, easyhttp);
             return HttpClientTests.Call(start);
         }
 

@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
-using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using Base;
@@ -42,12 +41,7 @@ namespace Eldelin.Tests
         // both end in Bit.Set (and Unset), which the tests call directly.
         internal static void SetBit(string name, string json)
         {
-            var bit = Bits.Get(name);
-            var flags = BindingFlags.NonPublic | BindingFlags.Instance;
-            if (json == null)
-                typeof(Bit).GetMethod("Unset", flags).Invoke(bit, null);
-            else
-                typeof(Bit).GetMethod("Set", flags).Invoke(bit, new[] { JSON.JsonDecode(json) });
+            TestBits.Set(name, json == null ? null : JSON.JsonDecode(json), unset: json == null);
         }
 
         static int FreeUdpPort()
