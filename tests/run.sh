@@ -20,6 +20,9 @@ ip -n "$ns" addr replace 10.77.0.2/24 dev eldelin1
 ip -n "$ns" link set eldelin0 up
 ip -n "$ns" link set eldelin1 up
 ip -n "$ns" route replace 224.0.0.0/4 dev eldelin0
+# The ends take packets from each other although both addresses are local: they answer each
+# other's neighbour (ARP) requests.
+ip netns exec "$ns" sysctl -qw net.ipv4.conf.all.accept_local=1
 
 # 3. Inside the namespace the outside services' names point at this machine; other lookups go to
 # loopback too.

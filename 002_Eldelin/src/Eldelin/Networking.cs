@@ -158,7 +158,7 @@ namespace Eldelin
 			// says it's using belongs to us. If so, use that address
 			var subnets = GetSubNets();
 			foreach (var addrinfo in subnets) {
-				if (addrinfo.Item1 == clientip) {
+				if (addrinfo.Item1.Equals(clientip)) {
 					local_iface = clientip;
 					return true;
 				}
