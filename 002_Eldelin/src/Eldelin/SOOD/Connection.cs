@@ -316,6 +316,8 @@ namespace Eldelin.SOOD
                     buf: buf, 
                     ips: outips, 
                     done_scanning_callback: responded);
+            else
+                responded();
 		
             responded();
 			PT.End();
@@ -420,6 +422,7 @@ namespace Eldelin.SOOD
         {
             if (EldelinCommandLine.Get("disablesoodmulticast") != null)
             {
+                if (done_scanning_callback != null) done_scanning_callback();
                 return;
             }
 
@@ -963,7 +966,7 @@ namespace Eldelin.SOOD
 
                         if (do_localhost_rebroadcast && !p.ContainsKey("_replyaddr"))
                         {
-                            SendLocalhostRebroadcast(endpoint, p);
+                            SendLocalhostRebroadcast(endpoint, new Dictionary<string, string>(p) { { "_tid", tid.ToString() } });
                         }
                     }
                 }
