@@ -146,6 +146,9 @@ namespace Eldelin
                 // Concurrent callers share one in-flight request; the field is cleared when it
                 // ends, so a later call starts a new fetch.
                 task = _inprogress_update_task ?? (_inprogress_update_task = _Update());
+                // An update that ended before it was stored (all of it done at once) is not kept.
+                if (task.IsCompleted)
+                    _inprogress_update_task = null;
             }
 
             await task;
