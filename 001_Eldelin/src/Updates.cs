@@ -43,7 +43,7 @@ namespace Eldelin
 
 		bool _issupported = false;
 		public bool IsSupported {
-			get { return false; }
+			get { return _issupported; }
 			set { 
 				if (_issupported != value) {
 					_issupported = value;

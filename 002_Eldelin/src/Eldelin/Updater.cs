@@ -259,6 +259,7 @@ namespace Eldelin
 					catch (Exception e)
 					{
 						InstallFailed(update, e);
+						return;
 					}
 
 					if (exitcode == 0)
