@@ -123,10 +123,8 @@ namespace LevelDb
                 error = _TakeError(err);
                 if (data != IntPtr.Zero)
                 {
-                    var bytes = new byte[(int)len];
-                    Marshal.Copy(data, bytes, 0, bytes.Length);
+                    value = ByteBuffer.Get(_Copy(data, len));
                     Native.leveldb_free(data);
-                    value = ByteBuffer.Get(bytes);
                 }
             }
             if (error != null)
@@ -157,7 +155,7 @@ namespace LevelDb
                     {
                         nuint keylen, valuelen;
                         byte[] key = _Copy(Native.leveldb_iter_key(it, out keylen), keylen);
-                        if (!_StartsWith(key, prefix))
+                        if (!key.AsSpan().StartsWith(prefix))
                         {
                             break;
                         }
@@ -274,22 +272,6 @@ namespace LevelDb
                 Marshal.Copy(data, bytes, 0, bytes.Length);
             }
             return bytes;
-        }
-
-        static bool _StartsWith(byte[] key, byte[] prefix)
-        {
-            if (key.Length < prefix.Length)
-            {
-                return false;
-            }
-            for (int i = 0; i < prefix.Length; i++)
-            {
-                if (key[i] != prefix[i])
-                {
-                    return false;
-                }
-            }
-            return true;
         }
     }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Buffers.Text;
 using System.Text;
 
 namespace Base
@@ -39,7 +40,7 @@ namespace Base
             var bytes = new byte[text.Length + 1];
             bytes[0] = _type;
             Buffer.BlockCopy(text, 0, bytes, 1, text.Length);
-            return Convert.ToBase64String(bytes).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+            return Base64Url.EncodeToString(bytes);
         }
 
         /// <summary>
@@ -49,14 +50,7 @@ namespace Base
         {
             if (s == null)
                 throw new ArgumentNullException("s");
-            var b64 = s.Replace('-', '+').Replace('_', '/');
-            switch (b64.Length % 4)
-            {
-                case 2: b64 += "=="; break;
-                case 3: b64 += "="; break;
-                case 1: throw new FormatException("invalid sooid: " + s);
-            }
-            var bytes = Convert.FromBase64String(b64);
+            var bytes = Base64Url.DecodeFromChars(s);
             if (bytes.Length < 1)
                 throw new FormatException("invalid sooid: " + s);
             var utf8 = new UTF8Encoding(false, true);
