@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -48,6 +49,31 @@ namespace Eldelin.Tests
         public override void Post(SendOrPostCallback d, object state)
         {
             d(state);
+        }
+
+        public void Dispose()
+        {
+            SetSynchronizationContext(_old);
+        }
+    }
+
+    /// <summary>
+    /// Queues what is posted to it (Posted), for the test to run on its own thread; it is the
+    /// current context until disposed.
+    /// </summary>
+    internal sealed class QueueContext : SynchronizationContext, IDisposable
+    {
+        private readonly SynchronizationContext _old = Current;
+        public readonly BlockingCollection<Action> Posted = new BlockingCollection<Action>();
+
+        public QueueContext()
+        {
+            SetSynchronizationContext(this);
+        }
+
+        public override void Post(SendOrPostCallback d, object state)
+        {
+            Posted.Add(() => d(state));
         }
 
         public void Dispose()

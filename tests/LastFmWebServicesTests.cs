@@ -1,6 +1,4 @@
 using System;
-using System.Collections.Concurrent;
-using System.Threading;
 using System.Threading.Tasks;
 using Base;
 using Eldelin.LastFm;
@@ -28,33 +26,17 @@ namespace Eldelin.Tests
             EldelinCommandLine.Init(new string[0]);
         }
 
-        class QueueContext : SynchronizationContext
-        {
-            public readonly BlockingCollection<Action> Posted = new BlockingCollection<Action>();
-
-            public override void Post(SendOrPostCallback d, object state)
-            {
-                Posted.Add(() => d(state));
-            }
-        }
-
         /// <summary>
         /// Logs in from a thread whose context queues posts, and gives the status that the callback
         /// receives when that context runs it.
         /// </summary>
         static string Login(WebServices lastfm, string user, string password)
         {
-            var cx = new QueueContext();
-            var old = SynchronizationContext.Current;
             string status = null;
-            SynchronizationContext.SetSynchronizationContext(cx);
-            try
+            var cx = new QueueContext();
+            using (cx)
             {
                 lastfm.Login(user, password, s => status = s);
-            }
-            finally
-            {
-                SynchronizationContext.SetSynchronizationContext(old);
             }
             Action posted;
             Assert.True(cx.Posted.TryTake(out posted, 5000));

@@ -13,12 +13,6 @@ namespace Eldelin.Tests
     // Multicast goes out over eldelin0 (the namespace's route for 224.0.0.0/4) and loops back.
     public class MulticastTests
     {
-        static int FreeUdpPort()
-        {
-            using (var s = new UdpClient(0))
-                return ((IPEndPoint)s.Client.LocalEndPoint).Port;
-        }
-
         static void Ip(string args)
         {
             using (var p = Process.Start("ip", args))
@@ -28,7 +22,7 @@ namespace Eldelin.Tests
         [Fact]
         public void Send_ReachesTheOtherReceiver_AlsoAfterAnAddressChange()
         {
-            var ep = new IPEndPoint(IPAddress.Parse("239.255.77.77"), FreeUdpPort());
+            var ep = new IPEndPoint(IPAddress.Parse("239.255.77.77"), ZalsabexDnsProviderTests.FreeUdpPort());
             var got = new List<string>();
             var changed = new ManualResetEventSlim();
             Action<NetworkReachability> onchange = r => changed.Set();

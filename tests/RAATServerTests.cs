@@ -32,10 +32,7 @@ namespace Eldelin.Tests
         // command line.
         static int UseFreePort()
         {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
+            int port = HttpEchoServer.FreePort();
             Base.Utils.SetApplicationName("Eldelin", "Eldelin-test");
             EldelinCommandLine.Init(new[] { "-refcountport=" + port });
             return port;

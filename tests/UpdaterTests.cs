@@ -25,28 +25,7 @@ namespace Eldelin.Tests
         protected string Bundle => Path.Combine(Tmp, "Eldelin.app");
         readonly Dictionary<string, string> _env = new Dictionary<string, string>();
         readonly string _product = Debug.Product;
-        Pump _pump;
-
-        sealed class Pump : SynchronizationContext, IDisposable
-        {
-            readonly SynchronizationContext _old = Current;
-            public readonly BlockingCollection<Action> Posted = new BlockingCollection<Action>();
-
-            public Pump()
-            {
-                SetSynchronizationContext(this);
-            }
-
-            public override void Post(SendOrPostCallback d, object state)
-            {
-                Posted.Add(() => d(state));
-            }
-
-            public void Dispose()
-            {
-                SetSynchronizationContext(_old);
-            }
-        }
+        QueueContext _pump;
 
         protected UpdateTestBase()
         {
@@ -79,7 +58,7 @@ namespace Eldelin.Tests
 
         protected IDisposable Pumping()
         {
-            return _pump = new Pump();
+            return _pump = new QueueContext();
         }
 
         /// <summary>

@@ -44,7 +44,7 @@ namespace Eldelin.Tests
             TestBits.Set(name, json == null ? null : JSON.JsonDecode(json), unset: json == null);
         }
 
-        static int FreeUdpPort()
+        internal static int FreeUdpPort()
         {
             using (var u = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
                 return ((IPEndPoint)u.Client.LocalEndPoint).Port;
