@@ -88,17 +88,9 @@ namespace Eldelin
 
         public static string ReadString(byte[] data, ref int offset)
         {
-            int pos = offset;
-            int len = _ReadLength(data, ref pos);
-            if (len < 0)
-            {
-                offset = pos;
-                return null;
-            }
-            _Need(data, pos, len);
-            string s = Encoding.UTF8.GetString(data, pos, len);
-            offset = pos + len;
-            return s;
+            int len;
+            int start = _ReadBlock(data, ref offset, out len);
+            return len < 0 ? null : Encoding.UTF8.GetString(data, start, len);
         }
 
         public static string ReadOptionalString(byte[] data, ref int offset)
@@ -136,28 +128,27 @@ namespace Eldelin
 
         public static Base.ByteBuffer ReadByteBuffer(byte[] data, ref int offset)
         {
-            int pos = offset;
-            int len = _ReadLength(data, ref pos);
-            if (len < 0)
-            {
-                offset = pos;
-                return null;
-            }
-            _Need(data, pos, len);
-            var b = new byte[len];
-            Buffer.BlockCopy(data, pos, b, 0, len);
-            offset = pos + len;
-            return Base.ByteBuffer.Get(b);
+            int len;
+            int start = _ReadBlock(data, ref offset, out len);
+            return len < 0 ? null : Base.ByteBuffer.Get(data.AsSpan(start, len).ToArray());
         }
 
-        private static int _ReadLength(byte[] data, ref int offset)
+        /// <summary>
+        /// Reads a length (-1 for null) and checks that its bytes follow; gives where they start
+        /// and moves offset past them.
+        /// </summary>
+        private static int _ReadBlock(byte[] data, ref int offset, out int len)
         {
-            int len = ReadInteger(data, ref offset);
+            int pos = offset;
+            len = ReadInteger(data, ref pos);
             if (len < -1)
             {
                 throw new InvalidDataException("bad length " + len);
             }
-            return len;
+            int size = Math.Max(len, 0);
+            _Need(data, pos, size);
+            offset = pos + size;
+            return pos;
         }
 
         private static bool _ReadPresence(byte[] data, ref int offset)
