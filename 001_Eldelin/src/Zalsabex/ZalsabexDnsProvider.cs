@@ -129,10 +129,11 @@ namespace Zalsabex
             Task<DnsResult> query;
             lock (_lock)
             {
-                if (!_in_progress_queries.TryGetValue(hostname, out query))
+                if (!_in_progress_queries.TryGetValue(hostname, out query) || query.IsCompleted)
                 {
                     // Concurrent callers for the same hostname share one in-flight task, so only
-                    // one lookup runs at a time per host.
+                    // one lookup runs at a time per host. A lookup that has ended (its entry not
+                    // yet removed) is not shared: a later caller asks the cache.
                     query = _in_progress_queries[hostname] = QueryCached(hostname);
                     query.ContinueWith(_ =>
                     {
