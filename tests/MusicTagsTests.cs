@@ -205,6 +205,28 @@ namespace Eldelin.Tests
             }
         }
 
+        [Fact]
+        public void CleanTagDatesReadBackInEveryCulture()
+        {
+            var culture = CultureInfo.CurrentCulture;
+            var wrong = new List<string>();
+            try
+            {
+                foreach (var name in new[] { "en-US", "de-DE", "fr-FR", "ja-JP", "ko-KR", "hu-HU", "hr-HR", "bg-BG", "ar-EG", "fa-IR" })
+                {
+                    CultureInfo.CurrentCulture = new CultureInfo(name);
+                    var date = new MusicTags(Parse("DATE=2004-05-17").ToCleanTags()).ReleaseDate.ToTagString();
+                    if (date != "2004-05-17")
+                        wrong.Add(name + ": " + date);
+                }
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
+            Assert.Empty(wrong);
+        }
+
         [Theory]
         [InlineData("FRAMECOUNT=441000|SAMPLERATE=44100|LENGTHMS=1", 10000)]
         [InlineData("FRAMECOUNT=441000|SAMPLERATE=50000|LENGTHMS=3000", 3000)]

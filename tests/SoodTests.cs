@@ -38,6 +38,15 @@ namespace Eldelin.Tests
                 Assert.Equal(new[] { "who" }, asked);
         }
 
+        [Fact]
+        public void Dispose_WithoutOpenedSockets_DoesNotThrow()
+        {
+            new Connection().Dispose();
+            EldelinCommandLine.Init(new[] { "-disablesood" });
+            using (var a = new Connection())
+                a.Init();
+        }
+
         static UdpClient Listen(string addr)
         {
             var c = new UdpClient();

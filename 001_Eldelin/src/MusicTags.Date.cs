@@ -26,6 +26,13 @@ namespace Eldelin
                 return default(NullDateValue);
             s = s.Trim();
 
+            // exactly what ToCleanTags writes: the current culture's short date, in its own calendar
+            var culture = CultureInfo.CurrentCulture;
+            var pattern = culture.DateTimeFormat.ShortDatePattern;
+            DateTime date;
+            if (DateTime.TryParseExact(s, pattern, culture, DateTimeStyles.None, out date) && date.ToString(pattern, culture) == s)
+                return _MakeDate(date.Year, date.Month, date.Day);
+
             var m = _ymd_regex.Match(s);
             if (m.Success)
                 return _MakeDate(int.Parse(m.Groups[1].Value), _GroupInt(m.Groups[2]), _GroupInt(m.Groups[3]));
@@ -33,8 +40,6 @@ namespace Eldelin
             m = _short_date_regex.Match(s);
             if (m.Success)
             {
-                var culture = CultureInfo.CurrentCulture;
-                var pattern = culture.DateTimeFormat.ShortDatePattern;
                 int a = int.Parse(m.Groups[1].Value);
                 int b = int.Parse(m.Groups[2].Value);
                 int year = culture.Calendar.ToFourDigitYear(int.Parse(m.Groups[3].Value));

@@ -1084,7 +1084,8 @@ namespace Eldelin.SOOD
             {
                 _ShutdownInterface(iface);
             }
-            _ShutdownInterface(_unicast);
+            if (_unicast != null)
+                _ShutdownInterface(_unicast);
         }
 
         private bool _disposed;
