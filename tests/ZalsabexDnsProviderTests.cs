@@ -52,22 +52,32 @@ namespace Eldelin.Tests
 
         // Debian's dnsmasq on loopback answering as --address says (/name.test/ alone: no such
         // name); the public servers bit points at it.
+        // The free port can be taken by another test's socket (over UDP or TCP, dnsmasq binds both)
+        // before dnsmasq binds it, and dnsmasq then exits at once: it gets a few other ports.
         void StartDnsmasq(string address)
         {
-            int port = FreeUdpPort();
-            _dnsmasq = Process.Start(new ProcessStartInfo("dnsmasq", "--no-daemon --port=" + port +
-                " --listen-address=127.0.0.1 --bind-interfaces --no-resolv --no-hosts --log-facility=-" +
-                " --address=" + address) { RedirectStandardError = true });
-            var started = Task.Run(() =>
+            for (int attempt = 1; ; attempt++)
             {
-                string line;
-                while ((line = _dnsmasq.StandardError.ReadLine()) != null)
-                    if (line.Contains("started"))
-                        return true;
-                return false;
-            });
-            Assert.True(started.Wait(5000) && started.Result, "dnsmasq did not start");
-            SetBit(ServersBit, "[\"127.0.0.1:" + port + "\"]");
+                int port = FreeUdpPort();
+                _dnsmasq = Process.Start(new ProcessStartInfo("dnsmasq", "--no-daemon --port=" + port +
+                    " --listen-address=127.0.0.1 --bind-interfaces --no-resolv --no-hosts --log-facility=-" +
+                    " --address=" + address) { RedirectStandardError = true });
+                var started = Task.Run(() =>
+                {
+                    string line;
+                    while ((line = _dnsmasq.StandardError.ReadLine()) != null)
+                        if (line.Contains("started"))
+                            return true;
+                    return false;
+                });
+                if (started.Wait(5000) && started.Result)
+                {
+                    SetBit(ServersBit, "[\"127.0.0.1:" + port + "\"]");
+                    return;
+                }
+                StopDnsmasq();
+                Assert.True(attempt < 3, "dnsmasq did not start");
+            }
         }
 
         // The system resolver asks 127.0.0.1:53 (the namespace's resolv.conf) for names that are not
