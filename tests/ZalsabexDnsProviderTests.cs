@@ -51,21 +51,21 @@ namespace Eldelin.Tests
         }
 
         // Debian's dnsmasq on loopback answering as --address says (/name.test/ alone: no such
-        // name); the public servers bit points at it.
-        // The free port can be taken by another test's socket (over UDP or TCP, dnsmasq binds both)
-        // before dnsmasq binds it, and dnsmasq then exits at once: it gets a few other ports.
+        // name); the public servers bit points at it. The free port can be taken by another test's
+        // socket (UDP or TCP, dnsmasq binds both) before dnsmasq binds it, and dnsmasq then exits
+        // at once: it gets a few other ports.
         void StartDnsmasq(string address)
         {
             for (int attempt = 1; ; attempt++)
             {
                 int port = FreeUdpPort();
-                _dnsmasq = Process.Start(new ProcessStartInfo("dnsmasq", "--no-daemon --port=" + port +
+                var dnsmasq = _dnsmasq = Process.Start(new ProcessStartInfo("dnsmasq", "--no-daemon --port=" + port +
                     " --listen-address=127.0.0.1 --bind-interfaces --no-resolv --no-hosts --log-facility=-" +
                     " --address=" + address) { RedirectStandardError = true });
                 var started = Task.Run(() =>
                 {
                     string line;
-                    while ((line = _dnsmasq.StandardError.ReadLine()) != null)
+                    while ((line = dnsmasq.StandardError.ReadLine()) != null)
                         if (line.Contains("started"))
                             return true;
                     return false;
