@@ -76,6 +76,7 @@ namespace Eldelin.Tests
             Assert.Equal("Foo fi", KeyNameHelper.DefaultFilterKey("Ｆｏｏ ﬁ", true));
             Assert.Equal("music/the album/x .", KeyNameHelper.DefaultSortKey("Music\\The.Album/x", true));
             Assert.True(TextFilterHelper.ExactMatchKeyTextFilter("strasse", "Große Straße"));
+            Assert.Equal("мир e", KeyNameHelper.DefaultFilterKey("Мир ȅ"));
 
             Assert.Equal("he llo", KeyNameHelper.NormalizedSearchKey("  Hé\tLLo  "));
             var expanded = KeyNameHelper.ExpandedSearchKey("Op.12 no. 3");
@@ -100,9 +101,16 @@ namespace Eldelin.Tests
         [InlineData("¿Qué?", "?que?", true)]
         [InlineData("Cafe\u0301 x", "cafe x", true)]
         [InlineData("Cafe\u0301", "cafex", false)]
+        [InlineData("Cafe\u0301", "cafe\u0301", true)]
         [InlineData("hello", "lx", false)]
         [InlineData("ab", "abc", false)]
         [InlineData("ab", "", true)]
+        [InlineData("Ωmega", "ωmega", true)]
+        [InlineData("aβb", "ab", false)]
+        [InlineData("Ярд", "a", false)]
+        [InlineData("Café", "cafm", false)]
+        [InlineData("Café", "cafx", false)]
+        [InlineData("Café", "caf1", false)]
         public void UnicodeSubstringMatchesFoldedText(string outer, string inner, bool expected)
         {
             Assert.Equal(expected, UnicodeSubstringHelper.Contains(outer, inner));

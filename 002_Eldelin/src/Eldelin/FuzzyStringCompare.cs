@@ -14,7 +14,11 @@ namespace Eldelin
             a = a.ToUpper();
             b = b.ToUpper();
             // Twice the matched characters over the total length: "ABC" vs "ABD" matches "AB",
-            // 4/6, giving 66. Two empty strings divide zero by zero and the result is undefined.
+            // 4/6, giving 66. Two empty strings are identical and score 100.
+            if (a.Length + b.Length == 0)
+            {
+                return 100;
+            }
             return (Int32)(((Double)num_alike(a, b) / (a.Length + b.Length) * 100));
         }
 
@@ -22,6 +26,11 @@ namespace Eldelin
         {
             a = Normalize(a);
             b = Normalize(b);
+
+            if (a.Length + b.Length == 0)
+            {
+                return 100;
+            }
 
             return (Int32)(((Double)num_alike(a, b) / (a.Length + b.Length) * 100));
         }
@@ -236,6 +245,10 @@ namespace Eldelin
             a = a.ToUpper();
             b = b.ToUpper();
             // NOTE - a result of 100 means an exact match
+            if (a.Length == 0 && b.Length == 0)
+            {
+                return 100;
+            }
             return 100 - (Int32)((Double)levenshtein_distance(a, b) / (Double)Math.Max(a.Length, b.Length) * 100);
         }
 
@@ -245,6 +258,10 @@ namespace Eldelin
             a = Normalize(a);
             b = Normalize(b);
             // NOTE - a result of 100 means an exact match
+            if (a.Length == 0 && b.Length == 0)
+            {
+                return 100;
+            }
             return 100 - (Int32)((Double)levenshtein_distance(a, b) / (Double)Math.Max(a.Length, b.Length) * 100);
         }
 

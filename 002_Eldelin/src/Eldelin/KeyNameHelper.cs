@@ -87,8 +87,8 @@ namespace Eldelin
                         (i >= 224 && i <= 229) || // latin 1                        
                         (i >= 256 && i <= 261) || // latin extended A                        
                         (i >= 461 && i <= 462) || // latin extended A                        
-                        (i >= 467 && i <= 481) || // latin extended A                        
-                        (i >= 506 && i <= 2811) || // 2122 mixed back // latin extended B                        
+                        (i >= 478 && i <= 481) || // latin extended A                        
+                        (i >= 506 && i <= 507) || // 2122 mixed back // latin extended B                        
                         (i >= 512 && i <= 515)) // latin extended B                        
                 {
                     sb.Append('a');

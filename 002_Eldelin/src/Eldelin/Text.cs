@@ -127,7 +127,7 @@ namespace Eldelin
                     string normalized = c.ToString().Normalize(NormalizationForm.FormKD);
 
                     regexbuilder.Append(Regex.Escape(normalized));
-                    if (i != textfilter.Length)
+                    if (i != textfilter.Length - 1)
                     {
                         regexbuilder.Append("[^\\p{L}\\s]*");
                     }

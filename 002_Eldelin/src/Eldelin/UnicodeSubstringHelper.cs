@@ -10,7 +10,7 @@ namespace Eldelin
         {
             __lowertable = new char[128];
             for (int i = 0; i < __lowertable.Length; ++i)
-                __lowertable[i] = Char.ToLower((char)i);
+                __lowertable[i] = Char.ToLowerInvariant((char)i);
         }
 
         private static char _char_ToLower(char p)
@@ -27,7 +27,7 @@ namespace Eldelin
 
         public static bool Contains(string outerstring, string innerstring)
         {
-            return ContainsInnerStringMustBeLowercase(outerstring, innerstring.ToLower());
+            return ContainsInnerStringMustBeLowercase(outerstring, innerstring.ToLowerInvariant());
         }
 
 		
@@ -44,7 +44,7 @@ namespace Eldelin
                     bool match = true;
 
                     // k walks outerstring apart from j: a ligature takes two chars of innerstring,
-                    // a combining mark none.
+                    // a combining mark none unless innerstring has the same mark there.
                     for (int j = 0, k = i; j < innerstring.Length; ++j, ++k)
                     {
                         if (k >= outerstring.Length)
@@ -67,7 +67,7 @@ namespace Eldelin
                             continue;
                         }
 
-                        if (substr_ch >= 768 && substr_ch < 1024)
+                        if (substr_ch >= 768 && substr_ch < 880 && substr_ch != seekchar)
                         {
                             --j;
                             continue;
@@ -104,8 +104,8 @@ namespace Eldelin
                                                 && (substr_ch < 224 || substr_ch > 229)
                                                 && (substr_ch < 256 || substr_ch > 261)
                                                 && (substr_ch < 461 || substr_ch > 462)
-                                                && (substr_ch < 467 || substr_ch > 481)
-                                                && (substr_ch < 506 || substr_ch > 2811)
+                                                && (substr_ch < 478 || substr_ch > 481)
+                                                && (substr_ch < 506 || substr_ch > 507)
                                                 && (substr_ch < 512 || substr_ch > 515))  // Ȃ
                                         {
                                             match = false;
@@ -152,6 +152,7 @@ namespace Eldelin
                                 break;
 
                             case 'f':
+                                match = false;
                                 break;
 
                             case 'g':
@@ -234,6 +235,10 @@ namespace Eldelin
                                         match = false;
                                     }
                                 }
+                                else
+                                {
+                                    match = false;
+                                }
                                 break;
 
                             case 'n':
@@ -296,9 +301,11 @@ namespace Eldelin
                                 break;
 
                             case 'p':
+                                match = false;
                                 break;
 
                             case 'q':
+                                match = false;
                                 break;
 
                             case 'r':
@@ -365,6 +372,7 @@ namespace Eldelin
                                 break;
 
                             case 'v':
+                                match = false;
                                 break;
 
                             case 'w':
@@ -378,6 +386,7 @@ namespace Eldelin
                                 break;
 
                             case 'x':
+                                match = false;
                                 break;
 
                             case 'y':
@@ -412,6 +421,13 @@ namespace Eldelin
                                 if (substr_ch != 161)
                                 {
                                     // ¡ is the inverted exclamation point
+                                    match = false;
+                                }
+                                break;
+
+                            default:
+                                if (Char.ToLowerInvariant(substr_ch) != seekchar)
+                                {
                                     match = false;
                                 }
                                 break;
