@@ -55,6 +55,7 @@ namespace Eldelin.Tests
                 services.Bits.Set("svc.level", "1");
                 services.Bits.Set("svc.gone", "1");
                 await Bits.Update();
+                var gone = Bits.Get("svc.gone");
                 services.Bits.Remove("svc.gone");
                 services.Bits.Set("svc.level", "2");
                 await Bits.Update();
@@ -64,11 +65,14 @@ namespace Eldelin.Tests
                 Assert.True(cli.IsSet);
 
                 services.Bits.Set("svc.level", "5");
+                services.Bits.Set("svc.gone", "3");
                 await Bits.UpdateIfUncached();
                 Assert.Equal(2, Bits.Get("svc.level").GetInt(0));
                 EldelinRegistry.Get("Core", "bits").Delete();
                 await Bits.UpdateIfUncached();
                 Assert.Equal(5, Bits.Get("svc.level").GetInt(0));
+                // A bit held while an update left it out sees its value come back.
+                Assert.Equal(3, gone.GetInt(0));
             }
 
             // Nothing answers now: the bits and their cache stay as they were.

@@ -76,6 +76,8 @@ namespace Eldelin.Tests
             Assert.Equal("Timeout", (string)(await fb.PollForAuth((await fb.GetCode(_none)).Value, _none)).Status);
             Assert.Equal("Canceled", (string)(await fb.PollForAuth((await fb.GetCode(_none)).Value, new CancellationToken(true))).Status);
             Assert.False(fb.LoggedIn);
+            Assert.True(fb.Init(fb.Credentials));
+            Assert.False(fb.LoggedIn);
         }
 
         [Fact]

@@ -71,6 +71,9 @@ namespace Eldelin.Tests
                 Assert.Equal(_image, await _http.GetByteArrayAsync(fromfile.Value));
                 Assert.Equal(_image[8..], await _http.GetByteArrayAsync(fromstream.Value));
                 Assert.Null(_services.Imgur.AccountOf(fromfile.Value));
+                // A file that may only be read: the running program (no one may open it for writing).
+                var fromreadonly = await imgur.UploadImage(Environment.ProcessPath, CancellationToken.None);
+                Assert.Equal(File.ReadAllBytes(Environment.ProcessPath), await _http.GetByteArrayAsync(fromreadonly.Value));
             }
             finally
             {

@@ -294,6 +294,9 @@ namespace Eldelin.Tests
             Assert.False(reason.IsCleanShutdown);
             Assert.NotNull(reason.Exception);
             Assert.Null(Next(replies));
+            // A request after the end gets the same null reply.
+            conn.Request(new MooMessage { Name = "y" }, replies.Add);
+            Assert.Null(Next(replies));
         }
     }
 }

@@ -221,7 +221,7 @@ namespace Eldelin
 
             try
             {
-                Log.WriteTrace("[bits] myinfo: {0}", _MyInfoForLog().ToOneLine());
+                lock (_lock) Log.WriteTrace("[bits] myinfo: {0}", _MyInfoForLog().ToOneLine());
                 using (var res = await EasyHttp.PostAsync(p))
                 {
                     if (res.StatusCode != 200)
@@ -258,7 +258,8 @@ namespace Eldelin
                             }
                         }
 
-                        // Keys are copied to an array because entries are removed during the loop.
+                        // Keys are copied to an array because a Changed handler run at once by
+                        // Unset may add bits through Get.
                         foreach (var key in _bits.Keys.ToArray())
                         {
                             if (!bits.ContainsKey(key))
@@ -266,11 +267,9 @@ namespace Eldelin
                                 // unless overridden
                                 if (!_commandline_keys.Contains(key))
                                 {
-                                    // unset bits that were not returned
+                                    // unset bits that were not returned; the instance stays,
+                                    // so holders and handlers see a later update set it again.
                                     _bits[key].Unset();
-                                    // An unset bit is dropped from the map, so a later Get creates
-                                    // a new instance; handlers on the old one stop seeing changes.
-                                    _bits.Remove(key);
                                 }
                             }
                         }
@@ -351,7 +350,7 @@ namespace Eldelin
 
         internal void Set(object o)
         {
-            if (o == null && _value == null)
+            if (o == null && _value == null && _isset)
                 return;
             if (o != null && _value == null)
             {

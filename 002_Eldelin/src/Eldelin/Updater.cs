@@ -520,6 +520,7 @@ namespace Eldelin
 
 					downloader.DownloadFileCompleted += delegate(object sender, System.ComponentModel.AsyncCompletedEventArgs e)
 					{
+						downloader.Dispose();
 						if (e.Error != null)
 						{
 							if (onfailed != null)

@@ -45,10 +45,10 @@ namespace Zalsabex.Facebook
 		}
 
 		/// <summary>
-		/// The token is pasted into the JSON text without escaping. A null token gives an empty
-		/// string, which Init reads back as "" rather than null, so LoggedIn becomes true.
+		/// The token is written as a JSON string, or as null when none is set, so Init reads it
+		/// back as it was.
 		/// </summary>
-		public string Credentials { get { return "{ \"accesstoken\": \""+_accesstoken+"\" }"; } }
+		public string Credentials { get { return "{ \"accesstoken\": "+JSON.JsonEncode(_accesstoken)+" }"; } }
 
 		/// <summary>
 		/// True after Init or a successful PollForAuth. It does not check whether the token is
@@ -215,7 +215,7 @@ namespace Zalsabex.Facebook
 
 		public async Task<Result<JDictionary>> PostPhoto(string path, string caption, CancellationToken canceltoken)
 		{
-			using (var fs = new FileStream(path, FileMode.Open)) {
+			using (var fs = new FileStream(path, FileMode.Open, FileAccess.Read)) {
 				return await PostPhoto(fs, caption, canceltoken);
 			}
 		}

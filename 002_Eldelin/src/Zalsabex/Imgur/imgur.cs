@@ -172,7 +172,7 @@ namespace Zalsabex.Imgur
 		{
 			// Opens the file for reading and keeps it open for the whole upload. A missing file
 			// throws before any request is made.
-			using (var fs = new FileStream(path, FileMode.Open)) {
+			using (var fs = new FileStream(path, FileMode.Open, FileAccess.Read)) {
 				return await UploadImage(fs, canceltoken);
 			}
 		}

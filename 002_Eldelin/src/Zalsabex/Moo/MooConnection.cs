@@ -96,9 +96,7 @@ namespace Zalsabex.Moo {
                     switch (msg.Verb) {
                     case "REQUEST":
                         var cx = new RequestContext(this, msg.RequestId);
-                        // Added on the reader without taking _lock, while Complete removes under
-                        // it.
-                        _cxs.Add(cx);
+                        lock (_lock) _cxs.Add(cx);
                         OnRequestReceived(cx, msg);
                         break;
                     case "CONTINUE":
@@ -182,6 +180,12 @@ namespace Zalsabex.Moo {
 
         public void Request(MooMessage request, MooMessageDelegate cb_response) {
             lock (_lock) {
+                // After a disconnect nothing is sent; the callback gets the null message that
+                // marks a request failed by disconnect.
+                if (_isdisconnected && !_isdisposed) {
+                    Post(() => cb_response(null));
+                    return;
+                }
                 // Ids start at "1" and increase per connection, and only this side generates them.
                 var reqid = (++_ridgen).ToString();
                 request.Verb      = "REQUEST"; 

@@ -50,9 +50,9 @@ namespace Zalsabex.Moo {
 
             try {
                 _socket.BeginSend(arr, offset, count, SocketFlags.None, ar => {
-                    // Any positive send count is reported as the whole request, so the loop in
-                    // SendMessageAsync ends after one send; zero passes through unchanged.
-                    try         { var x = _socket.EndSend(ar); if (x > 0) x = count; tcs.TrySetResult(x); }
+                    // The count actually sent is reported, so the loop in SendMessageAsync sends
+                    // the rest.
+                    try         { tcs.TrySetResult(_socket.EndSend(ar)); }
                     catch(Exception e)  { tcs.TrySetException(e); }
                 }, null);
             } catch (Exception e) { tcs.TrySetException(e); }
