@@ -105,6 +105,7 @@ namespace Eldelin.Tests
         [Theory]
         [InlineData("multipart/mixed; boundary=XyZ", "--XyZ\r\nContent-Type: text/plain\r\nContent-Length: 3\r\n\r\none\r\n--XyZ\r\n\r\ntwo\r\n--XyZ--\r\n", "one\r\n|two\r\n")]
         [InlineData("multipart/mixed; boundary=XyZ", "pre\r\n--XyZ\r\n\r\nA---XyZ--", "pre\r\n|A-")]
+        [InlineData("multipart/mixed; boundary=\"XyZ\"; charset=utf-8", "--XyZ\r\n\r\none\r\n--XyZ--", "one\r\n")]
         [InlineData("text/plain", "--XyZ\r\nnot split", "--XyZ\r\nnot split")]
         [InlineData("multipart/mixed", "--XyZ\r\n\r\none\r\n--XyZ--", "InvalidRemoteData")]
         public void MultipartRepliesAreSplitAtTheBoundary(string contenttype, string body, string expected)
@@ -140,6 +141,8 @@ namespace Eldelin.Tests
         [Theory]
         [InlineData("?a=1&b=x%20y", "a=1,b=x%20y")]
         [InlineData("a=1&a=2&c==d", "a=2,c==d")]
+        [InlineData("", "")]
+        [InlineData("?flag&b=1", "flag=,b=1")]
         public void ParseQueryStringSplitsPairs(string query, string expected)
         {
             Assert.Equal(expected, string.Join(",", HttpClient.ParseQueryString(query).Select(kvp => kvp.Key + "=" + kvp.Value)));

@@ -114,7 +114,7 @@ namespace Eldelin.Tests
         {
             var log = new CaptureLog();
             Log.Init(log);
-            var ps = new object[] { "name", "a b", "ids", new[] { 1, 2 }, "skip", null, "password", "s3cret", "status", "Success" };
+            var ps = new object[] { "name", "a b", "ids", new object[] { 1, null, 2 }, "skip", null, "password", "s3cret", "status", "Success" };
             var r = Call<Result<JDictionary>>(easyhttp, cb => _service.Save(ps, x => cb(x)));
             Assert.Equal(new object[] { "POST", "/save", "", "name=a%20b&ids%5B%5D=1&ids%5B%5D=2&password=s3cret&status=Success" },
                 new[] { r.Value["method"], r.Value["path"], r.Value["query"], r.Value["body"] });

@@ -25,7 +25,9 @@ namespace Eldelin.Tests
             Assert.Equal(5, c.Seek(-1, SeekOrigin.End));
             Assert.Equal('X', c.ReadByte());
             Assert.Equal(4, c.Seek(-2, SeekOrigin.Current));
-            Assert.Throws<ArgumentException>(() => c.Seek(6, SeekOrigin.Begin));
+            Assert.Equal(6, c.Seek(0, SeekOrigin.End));
+            Assert.Equal(0, new CloneableMemoryStream(new byte[0]).Seek(0, SeekOrigin.Begin));
+            Assert.Throws<ArgumentException>(() => c.Seek(7, SeekOrigin.Begin));
             Assert.Throws<ArgumentException>(() => c.Seek(-1, SeekOrigin.Begin));
         }
 
@@ -62,6 +64,11 @@ namespace Eldelin.Tests
             Read(96, 30, 4, 5);
             Assert.Equal(100, s.Seek(0, SeekOrigin.End));
             Assert.Equal(0, s.Read(buf, 0, 30));
+
+            // A backing stream that an earlier read moved on is still read from the block start.
+            var moved = new MemoryStream(data) { Position = 50 };
+            Assert.Equal(3, new RandomAccessBufferedStream(moved, 16, 2).Read(buf, 0, 3));
+            Assert.Equal(data.Take(3), buf.Take(3));
         }
 
         static byte[] Cmds(params object[] parts)
@@ -82,7 +89,7 @@ namespace Eldelin.Tests
         [Fact]
         public void BackpatchReassemblesWritesAndSeeksThenCloses()
         {
-            var cmds = Cmds("BPCH", 1, "WRIT", 11, "hello world", "SEEK", 0L, "\0WRIT", 1, "J",
+            var cmds = Cmds("BPCH", 1, "WRIT", 11, "hello world", "SEEK", 0L, "\0WRIT", 0, "WRIT", 1, "J",
                 "SEEK", -5L, "\u0002WRIT", 1, "W", "SEEK", -4L, "\u0001WRIT", 1, "L", "SEEK", 0L, "\u0002WRIT", 1, "!", "CLOS", "rest");
             var output = new MemoryStream();
             Backpatch.Reassemble(new MemoryStream(cmds), output);

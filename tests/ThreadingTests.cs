@@ -46,11 +46,12 @@ namespace Eldelin.Tests
                 Thread.Sleep(100);
                 Assert.Equal(3, On(pool, () => ticks));
 
-                // Without a context, Send runs on the thread pool and returns when it is done.
+                // Without a context, Send runs on the thread pool and returns when it is done, throwing what it threw.
                 var nocx = new CallingThread(null, Tid);
                 int ran = 0;
                 nocx.Send(() => { Thread.Sleep(20); ran = Tid; });
                 Assert.True(ran != 0 && ran != Tid);
+                Assert.IsType<InvalidOperationException>(Done(Task.Run(() => Record.Exception(() => nocx.Send(() => throw new InvalidOperationException())))));
                 Assert.True(nocx == CallingThread.Current && nocx.Equals((object)CallingThread.Current) && !nocx.IsInvokeRequired);
                 Assert.True(nocx != ct && ct.IsInvokeRequired && nocx.GetHashCode() != ct.GetHashCode());
             }

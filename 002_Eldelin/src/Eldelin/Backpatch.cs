@@ -43,10 +43,14 @@ namespace Eldelin
         }
         /// <summary>
         /// Loops until count bytes arrive, because Stream.Read may return fewer; end of stream
-        /// before that throws.
+        /// before that throws. A count of 0 reads nothing.
         /// </summary>
         private static void read_all(System.IO.Stream stream,byte[] buf,int off,int count)
         {
+            if (count == 0)
+            {
+                return;
+            }
             int x = stream.Read(buf,off,count);
             if (x <= 0)
             {

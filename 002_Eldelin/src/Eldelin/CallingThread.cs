@@ -1,6 +1,7 @@
 using System;
 using System.Threading;
 using System.Collections.Generic;
+using System.Runtime.ExceptionServices;
 
 namespace Eldelin
 {
@@ -84,22 +85,33 @@ namespace Eldelin
 
         /// <summary>
         /// Runs t synchronously on the captured context. Without a context, it runs on the thread
-        /// pool and this thread blocks until it finishes. In that case an exception in t means mre
-        /// is never set, and the caller keeps waiting.
+        /// pool and this thread blocks until it finishes, then throws what t threw.
         /// </summary>
         public void Send(Action t, string name = null, string stacktrace = null)
         {
             if (_cx == null)
             {
+                ExceptionDispatchInfo error = null;
                 using (ManualResetEvent mre = new ManualResetEvent(false))
                 {
                     ThreadUtil.QueueUserWorkItem(a =>
                     {
-                        t();
+                        try
+                        {
+                            t();
+                        }
+                        catch (Exception e)
+                        {
+                            error = ExceptionDispatchInfo.Capture(e);
+                        }
                         mre.Set();
                     }, null, name, stacktrace);
 
                     mre.WaitOne();
+                }
+                if (error != null)
+                {
+                    error.Throw();
                 }
             }
             else
@@ -247,11 +259,11 @@ namespace Eldelin
             {
                 return base.Equals(obj);
             }
-            // Passing an object that is not a CallingThread throws instead of returning false. A
-            // null argument falls through to reference equality with this, which is false.
+            // An object that is not a CallingThread is not equal. A null argument falls through to
+            // reference equality with this, which is false.
             if (!(obj is CallingThread))
             {
-                throw new InvalidCastException("Argument is not a CallingThread object");
+                return false;
             }
             return Equals(obj as CallingThread);
         }

@@ -59,11 +59,14 @@ namespace Eldelin
         }
         public override int Read(byte[] buffer, int offset, int count)
         {
-            // Clamps the count at the end of the buffer, so a read at the end returns 0; a
-            // position past the end makes the count negative and BlockCopy throws.
+            // Clamps the count at the end of the buffer, so a read at or past the end returns 0.
             if (this._position + count > Length)
             {
                 count = (int)(Length - this._position);
+            }
+            if (count <= 0)
+            {
+                return 0;
             }
             System.Buffer.BlockCopy(this._buf, (int)this._position, buffer, offset, count);
             this._position += (long)count;
@@ -90,9 +93,9 @@ namespace Eldelin
                 default:
                     throw new ArgumentException();
             }
-            // Seeking to exactly Length is rejected, unlike Position, which takes any value, so an
-            // empty array can never be seeked.
-            if (seekpos < 0 || seekpos >= Length)
+            // Seeking past Length is rejected, unlike Position, which takes any value; seeking to
+            // exactly Length is the end of the stream.
+            if (seekpos < 0 || seekpos > Length)
             {
                 throw new ArgumentException();
             }

@@ -110,6 +110,11 @@ namespace Eldelin {
                         url, Status.NetworkError, ex.Message);
                     cb_result(new Result<T>(Status.NetworkError, ex.Message));
                 }
+
+                // The error response holds a connection until it is closed.
+                if (web_ex.Response != null) {
+                    web_ex.Response.Close();
+                }
             }
             else {
                 Log.WriteWarning("Error in web request {0}: {1} ({2})",
@@ -282,6 +287,7 @@ namespace Eldelin {
                             // cached_content is then the body to return.
                             if (cache != null && wex.Response != null &&
                                 ((HttpWebResponse)wex.Response).StatusCode == HttpStatusCode.NotModified) {
+                                wex.Response.Close();
                                 cx.Post(() => {
                                     cb_result(cached_content);
                                 });
@@ -491,10 +497,9 @@ namespace Eldelin {
                                                                 url, cb_result);
                                                 return;
                                             }
-                                            // 9 is the length of "boundary="; the rest of the
-                                            // Content-Type, quotes included, is taken as the
-                                            // boundary.
-                                            var boundary = response.ContentType.Substring(boundaryindex + 9);
+                                            // 9 is the length of "boundary="; the boundary ends at
+                                            // the next parameter, without its quotes.
+                                            var boundary = response.ContentType.Substring(boundaryindex + 9).Split(';')[0].Trim().Trim('"');
                                             HandleMultipartResponses(cx, to, boundary, cb_result);
                                         }
                                         else {
@@ -571,7 +576,7 @@ namespace Eldelin {
 
         /// <summary>
         /// A leading "?" is dropped. A repeated key keeps its last value, and values are not
-        /// URL-decoded.
+        /// URL-decoded. A part without "=" is a key with an empty value; empty parts are skipped.
         /// </summary>
         public static Dictionary<string, string> ParseQueryString(string query) {
             var values = new Dictionary<string, string>();
@@ -579,9 +584,9 @@ namespace Eldelin {
                 query = query.Substring(1);
             }
 
-            foreach (var part in query.Split(new[] { '&' })) {
-                var equalspos = part.IndexOf("=");
-                values[part.Substring(0, equalspos)] = part.Substring(equalspos + 1);
+            foreach (var part in query.Split(new[] { '&' }, StringSplitOptions.RemoveEmptyEntries)) {
+                var pair = part.Split(new[] { '=' }, 2);
+                values[pair[0]] = pair.Length > 1 ? pair[1] : "";
             }
 
             return values;

@@ -44,12 +44,14 @@ namespace Eldelin {
                     return "<null>";
                 }
             }
-            // Lists are printed by index and are not added to the visited set, so a list that
-            // contains itself recurses without limit.
+            // Lists are printed by index and are on the visited set while they print, so a list
+            // that contains itself is cut short.
             if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>)) {
                 IList items = (IList)o;
                 if (items.Count == 0)
                     return "<empty list>";
+                if (!visited.Add(o))
+                    return string.Format("<circular {0}>", o.GetType().Name);
                 var sb = new StringBuilder();
                 sb.Append(t + " {\n");
 
@@ -61,6 +63,7 @@ namespace Eldelin {
                 }
 
                 sb.Append("}");
+                visited.Remove(o);
                 return sb.ToString();
             }
             // Only objects on the current path are tracked and removed after, so shared references

@@ -13,6 +13,7 @@ namespace Eldelin
 		public RandomAccessBufferedStream(Stream backing, int blocksize, int nblocks)
 		{
 			_backing = backing;
+			_backingposition = backing.Position;
 			_blocksize = blocksize;
 			_nblocks = nblocks;
 		}
@@ -130,8 +131,8 @@ namespace Eldelin
 				}
 			}
 
-			// Skips the seek when the backing stream is already at the block start. This cached
-			// position is not advanced after the Read below.
+			// Skips the seek when the backing stream is already at the block start. The cached
+			// position is advanced by the Read below.
 			if (_backingposition != off) {
 				_backingposition = _backing.Seek(off, SeekOrigin.Begin);
 			}
@@ -142,6 +143,7 @@ namespace Eldelin
 			};
 
 			int sz = _backing.Read(blk2.Buffer.Data, 0, _blocksize);
+			_backingposition += sz;
 			if (sz == 0) {
 				return null;
 			}
@@ -165,7 +167,7 @@ namespace Eldelin
 				}
 				int rel = (int)(_position - blk.Offset);
 				int amt = Math.Min(count, blk.Length - rel);
-				if (amt == 0) {
+				if (amt <= 0) {
 					return 0;
 				}
 

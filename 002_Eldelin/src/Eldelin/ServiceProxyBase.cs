@@ -319,7 +319,9 @@ namespace Eldelin
                     if (!(value is string) && values != null) {
                         string qname = name + "[]";
                         foreach (var v in values) {
-                            emit(qname, v);
+                            if (v != null) {
+                                emit(qname, v);
+                            }
                         }
                     } else {
                         emit(name, value);
