@@ -56,6 +56,36 @@ namespace Eldelin.Tests
             }
         }
 
+        [Fact]
+        public void Bind_Again_StartsNoSecondReceiveOnASocket()
+        {
+            var ep = new IPEndPoint(IPAddress.Parse("239.255.77.78"), ZalsabexDnsProviderTests.FreeUdpPort());
+            var gate = new object();
+            var release = new ManualResetEventSlim();
+            int inside = 0, overlaps = 0, n = 0;
+            Socket first = null;
+            using (var r = new MulticastSocketReceiver(ep))
+            {
+                // One receive is pending per socket, so the handlers of one socket never overlap.
+                r.Data += (s, from, buf, len) =>
+                {
+                    lock (gate) { if ((first = first ?? s) != s) return; if (inside++ > 0) overlaps++; n++; }
+                    release.Wait(500);
+                    lock (gate) inside--;
+                };
+                r.Bind();
+                r.Send(new byte[] { 1 });
+                r.Send(new byte[] { 2 });
+                Assert.True(SpinWait.SpinUntil(() => { lock (gate) return n > 0; }, 5000));
+                // Again while that socket's first handler runs and more data waits for it.
+                r.Bind();
+                release.Set();
+                Assert.True(SpinWait.SpinUntil(() => { lock (gate) return n >= 4; }, 5000));
+            }
+            lock (gate)
+                Assert.Equal(0, overlaps);
+        }
+
         static void SendLog(string xml)
         {
             using (var c = new UdpClient())
@@ -103,6 +133,9 @@ namespace Eldelin.Tests
             r.Dispose();
             r.Dispose();
             Assert.Throws<InvalidOperationException>(() => r.Start());
+            // Disposed, it no longer holds the port.
+            using (var s = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
+                s.Bind(new IPEndPoint(IPAddress.Any, 9002));
         }
     }
 }

@@ -163,6 +163,7 @@ namespace Eldelin
                     Stop();
                 }
                 _state = _State.Disposed;
+                _sock.Dispose();
             }
         }
 
@@ -179,7 +180,7 @@ namespace Eldelin
                 // With no resolver, a DTD in the packet cannot load external resources.
                 document.XmlResolver = null;
                 document.LoadXml(s);
-                XmlNode node = document.FirstChild;
+                XmlNode node = document.DocumentElement;
                 if (node.Name != "cmd")
                 {
                     return;
@@ -200,7 +201,14 @@ namespace Eldelin
 
                 if (LogMessageReceived != null)
                 {
-                    LogMessageReceived(new LogMessage(level,serial,asm,_ParseVersion(vers),_ParseVersion(sysvers),source,seqnum,text),sourceip);
+                    try
+                    {
+                        LogMessageReceived(new LogMessage(level,serial,asm,_ParseVersion(vers),_ParseVersion(sysvers),source,seqnum,text),sourceip);
+                    }
+                    catch (Exception e)
+                    {
+                        Base.Log.WriteError("Error(3): {0}",e);
+                    }
                 }
             }
             catch
@@ -229,7 +237,7 @@ namespace Eldelin
         }
 
         /// <summary>
-        /// The finalizer only marks the state; the sockets of the helper are not closed here.
+        /// The finalizer disposes as Dispose does, closing the sockets of the helper.
         /// </summary>
         ~LogMessageReceiver()
         {

@@ -95,6 +95,7 @@ namespace Eldelin
 
                 foreach (var na in _networkadapters.Values)
                 {
+                    bool added = false;
                     if (na.RecvSocket == null)
                     {
                         Socket s = null;
@@ -128,12 +129,15 @@ namespace Eldelin
                         }
                         catch (Exception e)
                         {
-                            // A failed setup leaves the field null so the next Bind tries again.
+                            // A failed setup closes the socket and leaves the field null so the next
+                            // Bind tries again.
+                            if (s != null) s.Close();
                             s = null;
                             Log.WriteWarning("couldn't bind to iface {0}:{1}, message: {2}", na.Address,_ep.Port,e.Message);
                         }
                         if (s != null){
                             na.RecvSocket = s;
+                            added = true;
                         }
                     }
 
@@ -172,17 +176,18 @@ namespace Eldelin
                         }
                         catch (Exception e)
                         {
+                            if (s != null) s.Close();
                             s = null;
                             Log.WriteWarning("couldn't bind to iface {0}:{1}, message: {2}", na.Address,0,e.Message);
                         }
                         if (s != null){
                             na.SendSocket = s;
+                            added = true;
                         }
                     }
 
-                    // OnAdded runs on every Bind for each adapter that has any socket, not only
-                    // for new adapters, so overrides must tolerate repeat calls.
-                    if (na.RecvSocket != null || na.SendSocket != null)
+                    // OnAdded runs only for an adapter that got a new socket in this Bind.
+                    if (added)
                     {
                         OnAdded(na);
                     }

@@ -62,12 +62,15 @@ namespace Eldelin
             {
                 try
                 {
-                    var stream = new System.Net.Sockets.TcpClient("127.0.0.1", RefCountPort).GetStream();
-                    if (status != null)
-                        status(RAATStartStatus.Connected);
-                    // The connection is held open while reading; this reference is how the service
-                    // counts its users.
-                    stream.ReadByte();
+                    using (var client = new System.Net.Sockets.TcpClient("127.0.0.1", RefCountPort))
+                    {
+                        var stream = client.GetStream();
+                        if (status != null)
+                            status(RAATStartStatus.Connected);
+                        // The connection is held open while reading; this reference is how the service
+                        // counts its users.
+                        stream.ReadByte();
+                    }
                 }
                 catch
                 {

@@ -105,9 +105,11 @@ namespace Eldelin.SOOD
 
                     bsz = _sock.EndReceiveFrom(ar, ref ep);
                     byte[] r_bytes = _buffer;
-                    if (bsz != 0 && _cb2 != null)
+                    if (_cb2 != null)
                     {
-                        _cb2(_sock, (IPEndPoint)ep, r_bytes, bsz);
+                        // An empty datagram is skipped; the socket reads on.
+                        if (bsz != 0)
+                            _cb2(_sock, (IPEndPoint)ep, r_bytes, bsz);
                         _start();
 
                         return;
@@ -176,7 +178,7 @@ namespace Eldelin.SOOD
                 {
                     foreach (Interface iface in _interfaces.Values)
                     {
-                        Log.WriteDebug("[Rebroadcast] Multicast UDP BeginSendTo({0} -> {1})", _unicast.send_socket.LocalEndPoint, _multicast_out_ipep);
+                        Log.WriteDebug("[Rebroadcast] Multicast UDP BeginSendTo({0} -> {1})", _unicast.send_socket?.LocalEndPoint, _multicast_out_ipep);
 
                         if (iface.send_socket != null && IPAddress.IsLoopback(iface.ipaddress))
                         {
@@ -385,6 +387,7 @@ namespace Eldelin.SOOD
                     Log.WriteDebug("Multicast _IterateIP({0}) failed: {1}", 
                         _multicast_out_ipep.Address,
                         e);
+                    if (done_scanning_callback != null) done_scanning_callback();
                 }
             });
         }
@@ -432,7 +435,7 @@ namespace Eldelin.SOOD
                 {
                     InitSocket();
 
-                    Log.WriteDebug("Multicast UDP BeginSendTo({0} -> {1})", _unicast.send_socket.LocalEndPoint, _multicast_out_ipep);
+                    Log.WriteDebug("Multicast UDP BeginSendTo({0} -> {1})", _unicast.send_socket?.LocalEndPoint, _multicast_out_ipep);
 
                     foreach (Interface iface in _interfaces.Values)
                     {
@@ -842,10 +845,10 @@ namespace Eldelin.SOOD
                     int len = bytes[i++];
                     if (len == 0) // end of pkt
                     {
-                        return;
+                        break;
                     }
 
-                    if (i + len > bsz)
+                    if (i + len + 2 > bsz)
                     {
                         return;
                     }
@@ -1060,6 +1063,7 @@ namespace Eldelin.SOOD
 
                     if (disposing)
                     {
+                        NetworkReachability.Instance.ReachabilityChanged -= ev_reachability_changed;
                         Shutdown();
                     }
                     _disposed = true;
