@@ -91,6 +91,20 @@ namespace Eldelin.Tests
         }
 
         [Fact]
+        public void ReplacingTheOldestEntryCountsItsSizeOnce()
+        {
+            With(1, cache =>
+            {
+                cache.PutCachedRequest("http://x/a", null, null, Bytes(Kb400, 1));
+                cache.PutCachedRequest("http://x/b", null, null, Bytes(Kb400, 2));
+                cache.PutCachedRequest("http://x/a", null, null, Bytes(700 * 1024, 3));
+
+                Assert.Null(Get(cache, "http://x/b", out _));
+                Assert.Equal(700 * 1024, Get(cache, "http://x/a", out _).Length);
+            });
+        }
+
+        [Fact]
         public void SizeTotalIsRebuiltWhenOpenedAgain()
         {
             With(1, cache =>

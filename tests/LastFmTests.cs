@@ -34,7 +34,7 @@ namespace Eldelin.Tests
     <listeners>100</listeners>
     <playcount></playcount>
   </album>
-  <album><name>Second</name><image size=""small""/><image size=""small"">http://img/2.png</image></album>
+  <album><name>Second</name><image size=""small""/><image size="""">http://img/e.png</image><image size=""mega"">http://img/x.png</image><image size=""small"">http://img/2.png</image></album>
 </lfm>");
 
             Assert.Equal(2, list.Count);

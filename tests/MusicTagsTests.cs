@@ -173,6 +173,15 @@ namespace Eldelin.Tests
         }
 
         [Fact]
+        public void ITunesPlayCountThatIsNoNumberIsSkipped()
+        {
+            Assert.Equal(12, Parse("ITUNESPLAYCOUNT=12").ITunesPlayCount);
+            var t = Parse("TIT2=Song|ITUNESPLAYCOUNT=n/a");
+            Assert.Equal("Song", t.Title);
+            Assert.Null(t.ITunesPlayCount);
+        }
+
+        [Fact]
         public void TxxxLabelBecomesItsOwnTag()
         {
             var t = Parse("TXXX=[work] WORK; Goldberg Variations|TXXX=no label");

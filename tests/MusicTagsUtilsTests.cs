@@ -19,6 +19,7 @@ namespace Eldelin.Tests
         [InlineData("/music/Album/Track5 Intro.mp3", null, 5)]
         [InlineData("/music/Album/Intro.mp3", null, null)]
         [InlineData("/music/Album/00 Intro.mp3", null, null)]
+        [InlineData("/music/Album/0  .mp3", null, null)]
         public void MediaAndTrackNumbersFromPath(string path, int? medium, int? track)
         {
             int? m, t;

@@ -54,7 +54,7 @@ namespace Eldelin.Tests
         // name); the public servers bit points at it. The free port can be taken by another test's
         // socket (UDP or TCP, dnsmasq binds both) before dnsmasq binds it, and dnsmasq then exits
         // at once: it gets a few other ports.
-        void StartDnsmasq(string address)
+        int StartDnsmasq(string address)
         {
             for (int attempt = 1; ; attempt++)
             {
@@ -73,7 +73,7 @@ namespace Eldelin.Tests
                 if (started.Wait(5000) && started.Result)
                 {
                     SetBit(ServersBit, "[\"127.0.0.1:" + port + "\"]");
-                    return;
+                    return port;
                 }
                 StopDnsmasq();
                 Assert.True(attempt < 3, "dnsmasq did not start");
@@ -136,6 +136,30 @@ namespace Eldelin.Tests
             Assert.Equal(IPAddress.Parse("10.77.0.2"), kept.Address);
             Assert.Equal("last_known_good", kept.Info);
             Assert.False(unknown.IsSuccess);
+        }
+
+        [Fact]
+        public async Task Query_WaitsForThePublicServers_WhenTheSystemResolverFailsAtOnce()
+        {
+            // Nothing listens on 127.0.0.1:53, so the system resolver fails at once (a name no other
+            // test asks for: the runtime queues lookups of one name behind the hung ones); the public
+            // server answers through a relay that holds its answer back 100 ms.
+            var dnsmasq = new IPEndPoint(IPAddress.Loopback, StartDnsmasq("/quick.test/10.77.0.2"));
+            var relay = _silent = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+            SetBit(ServersBit, "[\"" + relay.Client.LocalEndPoint + "\"]");
+            _ = Task.Run(async () =>
+            {
+                var q = await relay.ReceiveAsync();
+                using var up = new UdpClient();
+                await up.SendAsync(q.Buffer, q.Buffer.Length, dnsmasq);
+                var a = await up.ReceiveAsync();
+                await Task.Delay(100);
+                await relay.SendAsync(a.Buffer, a.Buffer.Length, q.RemoteEndPoint);
+            });
+            var r = await new ZalsabexDnsProvider().Query("quick.test");
+
+            Assert.True(r.IsSuccess);
+            Assert.Equal(IPAddress.Parse("10.77.0.2"), r.Address);
         }
 
         [Fact]

@@ -206,8 +206,13 @@ namespace Eldelin {
                     // remove old
                     var old = new CachedRequest(oldbb);
                     _consumedsize -= old.Data.Length;
+                    // Its last-used key goes first, so EnsureCapacity cannot evict the old entry and
+                    // take its size off a second time.
+                    var remove = new LevelDb.WriteBatch();
+                    remove.Delete(MakeLastUsedKey(old.LastUsed, url));
+                    _db.Write(remove);
 
-                    // ensure capacity (may delete old)
+                    // ensure capacity
                     EnsureCapacity(content.Length);
 
                     // add new

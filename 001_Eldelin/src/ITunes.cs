@@ -91,9 +91,13 @@ namespace Eldelin
                     int err = LSFindApplicationForInfo(IntPtr.Zero, bundleid.NativePointer, IntPtr.Zero, IntPtr.Zero, out urlref);
                     if(err == 0) {
                         // The second argument false is passed because the copied string is owned
-                        // here and released by this wrapper.
-                        using (var path = new CFString(CoreFoundation.CFURLCopyFileSystemPath(urlref, CoreFoundation.CFURLPathStyle.POSIXPathStyle), false))
-                            return path.ToString();
+                        // here and released by this wrapper. The URL is owned here too.
+                        try {
+                            using (var path = new CFString(CoreFoundation.CFURLCopyFileSystemPath(urlref, CoreFoundation.CFURLPathStyle.POSIXPathStyle), false))
+                                return path.ToString();
+                        } finally {
+                            CoreFoundation.CFRelease(urlref);
+                        }
                     } else {
                         return null;
                     }

@@ -1441,9 +1441,9 @@ namespace Eldelin
 			if (tagQobuzImportDate != null)
 				QobuzImportDate = DateTime.FromBinary(Utils.ParseLong (tagQobuzImportDate));
 
-			var tagItunesPlayCount = _TryGetValue(tags, "ITUNESPLAYCOUNT");
+			var tagItunesPlayCount = _TryParseInt(_TryGetValue(tags, "ITUNESPLAYCOUNT"));
 			if (tagItunesPlayCount != null)
-				ITunesPlayCount = Convert.ToInt32(tagItunesPlayCount);
+				ITunesPlayCount = tagItunesPlayCount;
 
 			// Both the podcast and the audiobook checks can match, and each one clears IsMusic.
 			if (tags.ContainsKey("PCST") || _TryGetValue (tags, "TCON") == "Podcast" || tags.ContainsKey("ISPODCAST")) {

@@ -24,6 +24,7 @@ namespace Eldelin
             if (name.Length == 1 && char.IsDigit (name [0]) ||
                 name.Length == 2 && char.IsDigit (name [0]) && char.IsDigit (name [1])) {
                 tracknum = _IntTryParse (name);
+                if (tracknum == 0) tracknum = null;
                 return tracknum.HasValue;
             }
 
@@ -66,7 +67,7 @@ namespace Eldelin
                 int i = name.Length;
                 while (i > 0 && char.IsWhiteSpace (name, i - 1)) --i;
                 if (i > 0 && char.IsDigit (name, i - 1)) {
-                    if (i > 0 && char.IsDigit (name, i - 2))
+                    if (i > 1 && char.IsDigit (name, i - 2))
                         tracknum = _IntTryParse (name.Substring (i - 2));
                     else
                         tracknum = _IntTryParse (name.Substring (i - 1));

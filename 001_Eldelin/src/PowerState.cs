@@ -67,6 +67,10 @@ namespace Eldelin
         {
             if (prevent) {
                 uint sleeptoken;
+                // A lock already held is kept: another one would replace its token, and the
+                // first lock would never be released.
+                if (_sleeptoken.HasValue)
+                    return;
                 if (lock_idle_sleep (reason, out sleeptoken) == 0)
                     _sleeptoken = sleeptoken;
                 else Log.WriteWarning ("Failed to lock idle sleep");
@@ -75,6 +79,8 @@ namespace Eldelin
                 if (_sleeptoken.HasValue) {
                     if (unlock_idle_sleep (_sleeptoken.Value) != 0)
                         Log.WriteWarning ("Failed to unlock idle sleep");
+                    else
+                        _sleeptoken = null;
                 }
             }
         }

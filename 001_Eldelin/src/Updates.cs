@@ -232,7 +232,7 @@ namespace Eldelin
 							product = Debug.Product;
 							branding = _branding;
 							desired_branch = Debug.Version.Branch;
-							version = Debug.Version;
+							version = _pendingupdateversion ?? Debug.Version;
 							if (_updatestatus == UpdateStatus.UpToDate || _updatestatus == UpdateStatus.Pending || _updatestatus == UpdateStatus.Error) {
 								_Update (UpdateStatus.Checking, null);
 								return true;

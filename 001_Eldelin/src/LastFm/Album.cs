@@ -50,9 +50,13 @@ namespace Eldelin.LastFm {
                         break;
 
                     case "image":
-                        // Throws if the size attribute is missing or not one of the Size names,
-                        // which aborts the whole album.
-                        var imageSize = (Size)Enum.Parse(typeof(Size), xr["size"]);
+                        // An image whose size attribute is missing or not one of the Size names
+                        // is skipped.
+                        Size imageSize;
+                        if (!Enum.TryParse(xr["size"], out imageSize)) {
+                            xr.Skip();
+                            break;
+                        }
 
                         // The first image is always taken; later ones replace it only when
                         // strictly larger, so with medium then small the medium stays. The text is

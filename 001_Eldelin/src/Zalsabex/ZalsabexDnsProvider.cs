@@ -124,7 +124,7 @@ namespace Zalsabex
             var tcs = new TaskCompletionSource<DnsResult>();
             // Cancelling completes only this caller's wrapper task. The shared lookup keeps
             // running for any other callers.
-            canceltoken.Register(() => tcs.TrySetCanceled());
+            var registration = canceltoken.Register(() => tcs.TrySetCanceled());
 
             Task<DnsResult> query;
             lock (_lock)
@@ -152,6 +152,7 @@ namespace Zalsabex
 
             query.ContinueWith(_ =>
             {
+                registration.Dispose();
                 if (query.Status == TaskStatus.RanToCompletion)
                 {
                     DnsResult result = query.Result;
@@ -311,13 +312,16 @@ namespace Zalsabex
                 }
 
                 var publictask = QueryPublicNormalized();
-                // This waits for whichever lookup finishes first. If both are done and both
-                // succeeded, the local answer below takes priority.
-                await Task.WhenAny(dotnettask, publictask);
+                // This waits for whichever lookup finishes first, and for the other one too when
+                // the first did not succeed. If both are done and both succeeded, the local answer
+                // below takes priority.
+                var first = await Task.WhenAny(dotnettask, publictask);
+                if (!(first.Status == TaskStatus.RanToCompletion && first.Result.IsSuccess))
+                    await Task.WhenAny(first == dotnettask ? publictask : dotnettask);
 
                 // A local failure is recorded only after both lookups settle, and only if public
                 // succeeded while local did not. Running this as a continuation means the caller
-                // never waits for the slower lookup.
+                // never waits for the slower lookup once the faster one has succeeded.
                 Task.WhenAll(dotnettask, publictask).ContinueWith((x) => 
 				{
 					var dotnetlocalsuccess = dotnettask.Status == TaskStatus.RanToCompletion && dotnettask.Result.IsSuccess;
