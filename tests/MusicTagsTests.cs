@@ -173,10 +173,10 @@ namespace Eldelin.Tests
         }
 
         [Fact]
-        public void ITunesPlayCountThatIsNoNumberIsSkipped()
+        public void NumericTagsThatAreNoNumbersAreSkipped()
         {
             Assert.Equal(12, Parse("ITUNESPLAYCOUNT=12").ITunesPlayCount);
-            var t = Parse("TIT2=Song|ITUNESPLAYCOUNT=n/a");
+            var t = Parse("TIT2=Song|ITUNESPLAYCOUNT=n/a|TIDALIMPORTDATE=n/a|QOBUZIMPORTDATE=n/a");
             Assert.Equal("Song", t.Title);
             Assert.Null(t.ITunesPlayCount);
         }
@@ -207,6 +207,8 @@ namespace Eldelin.Tests
                 var again = new MusicTags(t.ToCleanTags());
                 Assert.Equal(text, again.ToString());
                 Assert.Equal("2004-05-17", again.ReleaseDate.ToTagString());
+                t.IsCompilation = false;
+                Assert.Null(new MusicTags(t.ToCleanTags()).IsCompilation);
             }
             finally
             {

@@ -387,7 +387,7 @@ namespace Eldelin
 			if (IsBootleg != null)
 				tags.Replace("BOOTLEG", IsBootleg.Value ? "1" : "0");
 			if (IsCompilation != null)
-				tags.Replace("ISCOMPILATION", "1");
+				tags.Replace("ISCOMPILATION", IsCompilation.Value ? "1" : "0");
 			if (IsExtendedPlay != null)
 				tags.Replace("ISEXTENDEDPLAY", IsExtendedPlay.Value ? "1" : "0");
 			if (IsSoundtrack != null)
@@ -1434,12 +1434,18 @@ namespace Eldelin
 			}
 
 			var tagTidalImportDate = _TryGetValue(tags, "TIDALIMPORTDATE");
-			if (tagTidalImportDate != null)
-				TidalImportDate = DateTime.FromBinary (Utils.ParseLong (tagTidalImportDate));
+			if (tagTidalImportDate != null) {
+				try {
+					TidalImportDate = DateTime.FromBinary (Utils.ParseLong (tagTidalImportDate));
+				} catch {Base.Log.WriteWarning("[musictags] invalid tidal import date: " + tagTidalImportDate);}
+			}
 
 			var tagQobuzImportDate = _TryGetValue(tags, "QOBUZIMPORTDATE");
-			if (tagQobuzImportDate != null)
-				QobuzImportDate = DateTime.FromBinary(Utils.ParseLong (tagQobuzImportDate));
+			if (tagQobuzImportDate != null) {
+				try {
+					QobuzImportDate = DateTime.FromBinary(Utils.ParseLong (tagQobuzImportDate));
+				} catch {Base.Log.WriteWarning("[musictags] invalid qobuz import date: " + tagQobuzImportDate);}
+			}
 
 			var tagItunesPlayCount = _TryParseInt(_TryGetValue(tags, "ITUNESPLAYCOUNT"));
 			if (tagItunesPlayCount != null)
