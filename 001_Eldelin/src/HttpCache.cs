@@ -207,7 +207,8 @@ namespace Eldelin {
                     var old = new CachedRequest(oldbb);
                     _consumedsize -= old.Data.Length;
                     // Its last-used key goes first, so EnsureCapacity cannot evict the old entry and
-                    // take its size off a second time.
+                    // take its size off a second time, and no stale index record is left to count
+                    // toward size or evict the new entry later.
                     var remove = new LevelDb.WriteBatch();
                     remove.Delete(MakeLastUsedKey(old.LastUsed, url));
                     _db.Write(remove);
@@ -220,9 +221,6 @@ namespace Eldelin {
                     if(_trace) { Debug.WriteDebug("[broker/httpcache] consumedsize => {0}", _consumedsize); }
 
                     var batch = new LevelDb.WriteBatch();
-                    // The old last-used key must be deleted, or a stale index record would keep
-                    // counting toward size and could evict the new entry later.
-                    batch.Delete(MakeLastUsedKey(old.LastUsed, url));
                     batch.Put(MakeLastUsedKey(req.LastUsed, url), MakeLastUsedValue(url, req));
                     batch.Put(MakeUrlKey(url), req.ToByteBuffer());
                     _db.Write(batch);
