@@ -37,9 +37,11 @@ namespace Zalsabex.Imgur
 				return false;
 			try {
 				var dic = JSON.JsonDecode(creds);
-				_accesstoken = dic.GetString("access_token");
-				_refreshtoken = dic.GetString("refresh_token");
+				var accesstoken = dic.GetString("access_token");
+				var refreshtoken = dic.GetString("refresh_token");
 				_account_id = dic.GetString("account_id");
+				_accesstoken = accesstoken;
+				_refreshtoken = refreshtoken;
 				return true;
 			}
 			catch {
