@@ -1447,7 +1447,7 @@ namespace Eldelin
 				} catch {Base.Log.WriteWarning("[musictags] invalid qobuz import date: " + tagQobuzImportDate);}
 			}
 
-			var tagItunesPlayCount = _TryParseInt(_TryGetValue(tags, "ITUNESPLAYCOUNT"));
+			var tagItunesPlayCount = _TryParseInt(tags, "ITUNESPLAYCOUNT");
 			if (tagItunesPlayCount != null)
 				ITunesPlayCount = tagItunesPlayCount;
 
