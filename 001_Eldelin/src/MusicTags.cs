@@ -7,8 +7,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 using Base;
 
-using TagStuff = Base.MultiDictionary<string, string>;
-
 namespace Eldelin
 {
     public partial class MusicTags
@@ -206,16 +204,15 @@ namespace Eldelin
             // keys.
             if (normalizekeys)
             {
-                var newofft = new MultiDictionary<string, string>();
+                var uppertags = new MultiDictionary<string, string>();
                 foreach (var pair in tags)
                 {
                     foreach (var v in pair)
                     {
-                        newofft.Add(pair.Key.ToUpper(), v);
+                        uppertags.Add(pair.Key.ToUpper(), v);
                     }
                 }
-                // Tags written at a time when the spec was open with no path to widespread
-                // implementation of implementations have a historical basis for being
+                // Tags written while the spec had no widespread implementation were often
                 // written as TXXX frames with an ID3 spec styled "[NAME]" label.
                 foreach (var v in tags.GetValues("TXXX"))
                 {
@@ -229,12 +226,12 @@ namespace Eldelin
                                 var len = closebracket - openbracket - 1;
                                 var key = v.Substring(openbracket + 1, len).ToUpper();
                                 var val = v.Substring(4 + 2 * len);
-                                newofft.Add(key, val);
+                                uppertags.Add(key, val);
                             }
                         }
                     } catch {}
                 }
-                tags = newofft;
+                tags = uppertags;
             }
 
             // Raw tags are read first and clean tags second, so a clean tag such as TITLE or
@@ -318,9 +315,9 @@ namespace Eldelin
         /// so each entry becomes its own value under the same key. Null or empty fields are left
         /// out entirely.
         /// </summary>
-        public TagStuff ToCleanTags()
+        public MultiDictionary<string, string> ToCleanTags()
         {
-            var tags = new TagStuff();
+            var tags = new MultiDictionary<string, string>();
 
             if (CdSectorLength != null)
 				tags.Replace("CDSECTORLENGTH", CdSectorLength.ToString());
@@ -355,15 +352,15 @@ namespace Eldelin
             if (Comment != null)
                 tags.Replace("COMMENT", Comment);
             if (Version != null)
-                tags.Replace("VERSION", Version.ToString());
+                tags.Replace("VERSION", Version);
             if (Work != null)
-                tags.Replace("WORK", Work.ToString());
+                tags.Replace("WORK", Work);
             if (Part != null)
-                tags.Replace("PART", Part.ToString());
+                tags.Replace("PART", Part);
             if (Section != null)
-                tags.Replace("SECTION", Section.ToString());
+                tags.Replace("SECTION", Section);
             if (WorkId != null)
-                tags.Replace("WORKID", WorkId.ToString());
+                tags.Replace("WORKID", WorkId);
 			if (ImportDate != null)
 				tags.Replace("IMPORTDATE", ImportDate.Value.ToString("o"));
 			if (UserTags.Count > 0)
@@ -873,7 +870,7 @@ namespace Eldelin
 		{
 			string value;
 			if (!tags.TryGetValue(tagname, out value))
-				return (double?)null;
+				return null;
 
 			if (removedb && value.ToUpperInvariant().EndsWith("DB")) {
 				value = value.Substring(0, value.Length - 2).Trim();
@@ -881,7 +878,7 @@ namespace Eldelin
 
 			double x;
 			if (!double.TryParse(value, NumberStyles.Number, CultureInfo.InvariantCulture, out x))
-				return (double?)null;
+				return null;
 			
 			return x;
 		}
@@ -904,11 +901,11 @@ namespace Eldelin
 		{
 			string value;
 			if (!tags.TryGetValue(tagname, out value))
-				return (int?)null;
+				return null;
 
 			int x;
 			if (!int.TryParse(value, NumberStyles.Number, CultureInfo.InvariantCulture, out x))
-				return (int?)null;
+				return null;
 			
 			return x;
 		}
@@ -941,7 +938,7 @@ namespace Eldelin
 		/// This parser accepts many key conventions. Within a field, the order of the lookups sets
 		/// which convention wins.
 		/// </summary>
-		private void _ParseRawTags(MultiDictionary<string, string> rawtags)
+		private void _ParseRawTags(MultiDictionary<string, string> tags)
         {
             // A line counts as synced when it starts with "[mm:ss.xx]" and all three parts are
             // integers.
@@ -960,18 +957,18 @@ namespace Eldelin
                     var obrack = line.IndexOf('[');
                     if (obrack == 0)
                     {
-                        var cln1 = line.IndexOf(':',1);
-                        if (cln1 != -1)
+                        var colon = line.IndexOf(':',1);
+                        if (colon != -1)
                         {
-                            var cln2 = line.IndexOf('.',cln1+1);
-                            if (cln2 != -1)
+                            var dot = line.IndexOf('.',colon+1);
+                            if (dot != -1)
                             {
-                                var cbrack = line.IndexOf(']',cln2+1);
+                                var cbrack = line.IndexOf(']',dot+1);
                                 if (cbrack != -1)
                                 {
-                                    var mns = line.Substring(obrack+1, cln1-obrack-1);
-                                    var scs = line.Substring(cln1+1, cln2-cln1-1);
-                                    var ths = line.Substring(cln2+1, cbrack-cln2-1);
+                                    var mns = line.Substring(obrack+1, colon-obrack-1);
+                                    var scs = line.Substring(colon+1, dot-colon-1);
+                                    var ths = line.Substring(dot+1, cbrack-dot-1);
                                     int n;
                                     if (int.TryParse(mns, out n) &&
                                         int.TryParse(scs, out n) &&
@@ -988,8 +985,6 @@ namespace Eldelin
                 // more than 75%
                 return (syncedCount > lineCount * 3 / 4);
             }
-            
-            var tags = rawtags;
 
             Title = Title ?? _TryGetValue(tags, "TIT2");
             Title = Title ?? _TryGetValue(tags, "TITLE");
@@ -1354,11 +1349,11 @@ namespace Eldelin
                         // Or "x : y" instead of "y x"?
                         if (remainingParts.All(x => x.Contains(":")))
                         {
-                            foreach (var ading in remainingParts)
+                            foreach (var part in remainingParts)
                             {
-                                var splitAt = ading.IndexOf(':');
-                                var instrument = ading.Substring(0, splitAt).Trim();
-                                var artist = ading.Substring(splitAt + 1).Trim();
+                                var splitAt = part.IndexOf(':');
+                                var instrument = part.Substring(0, splitAt).Trim();
+                                var artist = part.Substring(splitAt + 1).Trim();
                                 Personnel.Add(new Tuple<string, string>(artist, instrument));
                             }
                         }
@@ -1473,9 +1468,9 @@ namespace Eldelin
 
 			// MQA source rates are read only when the encoder string names MQAEncode.
 			// ORIGINALSAMPLERATE overrides ORFS.
-			foreach (var vals in tags.GetValues(new[] {"ENCODER", "ENCODEDBY"}))
+			foreach (var encoder in tags.GetValues(new[] {"ENCODER", "ENCODEDBY"}))
             {
-				if (vals.Contains ("MQAEncode")) {
+				if (encoder.Contains ("MQAEncode")) {
 					var encoderOriginalSampleRate = _TryParseInt(tags, "ORFS");
 					if (encoderOriginalSampleRate.HasValue) {
 						MQASampleRate = encoderOriginalSampleRate.Value;
@@ -1565,13 +1560,13 @@ namespace Eldelin
 		/// </summary>
 		private void _FixMissingMediaTrackNumbers (string originalpath, MultiDictionary<string, string> tags)
 		{
-            int? temp = null;
+            int? titlemedianum = null;
             if (originalpath != null)
             {
-                int? num, trk;
-                MusicTagsUtils.TryGetMediaTrackNumbersFromPath(originalpath, out num, out trk);
-                TrackNumberFromFilename = trk;
-                MediaNumberFromFilename = num;
+                int? medianum, tracknum;
+                MusicTagsUtils.TryGetMediaTrackNumbersFromPath(originalpath, out medianum, out tracknum);
+                TrackNumberFromFilename = tracknum;
+                MediaNumberFromFilename = medianum;
             }
 
 			if (Album != null)
@@ -1581,12 +1576,12 @@ namespace Eldelin
 			    if (MusicTagsUtils.TryGetMediaNumberFromTitle(Album, out title, out mediaNumber, false))
 			    {
 			        Album = title;
-			        temp = mediaNumber;
+			        titlemedianum = mediaNumber;
 			    }
 			}
 
-            if (MediaNumber == null && temp != null)
-                MediaNumber = temp;
+            if (MediaNumber == null && titlemedianum != null)
+                MediaNumber = titlemedianum;
             // This comparison is false when either value is null, so a missing count stays
             // missing.
             if (MediaCount < MediaNumber)
