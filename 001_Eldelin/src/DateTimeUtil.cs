@@ -5,7 +5,7 @@ namespace Eldelin
 {
     public static class DateTimeUtil
     {
-        private readonly static System.DateTime __epoch = new System.DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+        private readonly static System.DateTime __epoch = System.DateTime.UnixEpoch;
 
         public static Eldelin.Msg.Common.DateTime GetMessage(Int64 epochseconds)
         {
@@ -44,8 +44,7 @@ namespace Eldelin
         /// </summary>
         public static Eldelin.Msg.Common.DateTime GetMessage(NullDateTime d) {
             if (d == null) return null;
-            Eldelin.Msg.Common.DateTime t = new Msg.Common.DateTime { Day = d.Day, Hour = d.Hour == null ? 99 : d.Hour.Value, Minute = d.Minute == null ? 99 : d.Minute.Value, Second = d.Second == null ? 99 : d.Second.Value, Month = d.Month, Year = d.Year };
-            return t;
+            return new Msg.Common.DateTime { Day = d.Day, Hour = d.Hour == null ? 99 : d.Hour.Value, Minute = d.Minute == null ? 99 : d.Minute.Value, Second = d.Second == null ? 99 : d.Second.Value, Month = d.Month, Year = d.Year };
         }
 
         /// <summary>
@@ -55,8 +54,7 @@ namespace Eldelin
         public static Eldelin.Msg.Common.DateTime GetMessage(NullDate d)
         {
             if (d == null) return null;
-            Eldelin.Msg.Common.DateTime t = new Msg.Common.DateTime { Day = d.Day, Hour = 0, Minute = 0, Second = 0, Month = d.Month, Year = d.Year };
-            return t;
+            return new Msg.Common.DateTime { Day = d.Day, Hour = 0, Minute = 0, Second = 0, Month = d.Month, Year = d.Year };
         }
 
         /// <summary>
@@ -113,8 +111,7 @@ namespace Eldelin
         public static NullDate GetNullDate(Eldelin.Msg.Common.DateTime d)
         {
             if (d == null) return null;
-            NullDate t = new NullDate { Day = d.Day, Month = d.Month, Year = d.Year };
-            return t;
+            return new NullDate { Day = d.Day, Month = d.Month, Year = d.Year };
         }
         /// <summary>
         /// The hour, minute and second are copied as stored, so a 99 marker carries through
@@ -123,8 +120,7 @@ namespace Eldelin
         public static NullDateTime GetNullDateTime(Eldelin.Msg.Common.DateTime d)
         {
             if (d == null) return null;
-            NullDateTime t = new NullDateTime { Day = d.Day, Hour = d.Hour, Minute = d.Minute, Second = d.Second, Month = d.Month, Year = d.Year };
-            return t;
+            return new NullDateTime { Day = d.Day, Hour = d.Hour, Minute = d.Minute, Second = d.Second, Month = d.Month, Year = d.Year };
         }
     }
 }

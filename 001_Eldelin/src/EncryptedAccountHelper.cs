@@ -187,9 +187,9 @@ namespace Eldelin
 				{
 					File.Delete(filename);
 				}
-				catch (Exception ex2)
+				catch (Exception ex)
 				{
-					Log.WriteError("Could not delete corrupt registry file {0}: {1}", filename, ex2);
+					Log.WriteError("Could not delete corrupt registry file {0}: {1}", filename, ex);
 				}
 				return null;
 			}

@@ -26,9 +26,9 @@ namespace Eldelin
         {
             foreach (var k in ss)
             foreach (var v in d.GetValues(k))
-            foreach (var trimmed in v.Split(delimiters, StringSplitOptions.RemoveEmptyEntries))
-                if (!string.IsNullOrWhiteSpace(trimmed))
-                    yield return trimmed.Trim();
+            foreach (var part in v.Split(delimiters, StringSplitOptions.RemoveEmptyEntries))
+                if (!string.IsNullOrWhiteSpace(part))
+                    yield return part.Trim();
         }
 
         public static IEnumerable<string> GetValues(this MultiDictionary<string, string> d, params string[] ss)

@@ -179,7 +179,7 @@ namespace Eldelin {
 
         Base.ByteBuffer MakeLastUsedValue(string url, CachedRequest req) {
             using(var stm = new Base.ByteBufferStream()) {
-                BinaryHelper.WriteLong((long)req.Data.Length, stm);
+                BinaryHelper.WriteLong(req.Data.Length, stm);
                 BinaryHelper.WriteString(url, stm);
                 return stm.Buffer.Retain();
             }
@@ -193,7 +193,7 @@ namespace Eldelin {
                 var req = new CachedRequest {
                     Data    = content,
                     ETag    = etag,
-                    Expiration = max_age != null ? (System.Nullable<System.DateTime>)(System.DateTime.UtcNow + max_age.Value) : null,
+                    Expiration = max_age != null ? System.DateTime.UtcNow + max_age.Value : null,
                     LastUsed = System.DateTime.UtcNow.Ticks,
                 };
 

@@ -33,10 +33,10 @@ namespace Eldelin
             {
                 string resolved = OSXUtils.PathTools.ResolveAlias(file);
                 // Times are compared on the alias target, not on the alias file itself.
-                long tmp = new FileInfo(resolved).LastWriteTimeUtc.Ticks;
-                if (tmp > time)
+                long writetime = new FileInfo(resolved).LastWriteTimeUtc.Ticks;
+                if (writetime > time)
                 {
-                    time = tmp;
+                    time = writetime;
                     path = resolved;
                 }
             }
@@ -59,7 +59,7 @@ namespace Eldelin
         /// <returns>Paths iTunes knows to exist.</returns>
         public static IEnumerable<string> GetPathsFromITunesXml(string xmlpath)
         {
-            string line, path;
+            string line;
             using (var reader = new StreamReader(xmlpath))
             {
                 while ((line = reader.ReadLine()) != null)
@@ -69,8 +69,7 @@ namespace Eldelin
                     int end = line.IndexOf("</string>", start);
                     if (end == -1) continue;
                     start = start + "<string>file://".Length;
-                    path = HttpUtility.UrlDecode(line.Substring(start, end - start));
-                    yield return path;
+                    yield return HttpUtility.UrlDecode(line.Substring(start, end - start));
                 }
             }
         }

@@ -14,7 +14,7 @@ namespace Eldelin
 
         IOKit.IOPowerSourceCallbackType _delegate;
 
-        public static PowerState Instance { get { return ps; } } static PowerState ps = new PowerState ();
+        public static PowerState Instance { get { return _instance; } } static PowerState _instance = new PowerState ();
 
         public bool IsPluggedIn { get; private set; }
         public event Callback<bool> IsPluggedInChanged;
@@ -40,27 +40,27 @@ namespace Eldelin
         bool _CheckIsPluggedIn ()
         {
             string state = null;
-            bool rc = true;
+            bool pluggedin = true;
             var data = OSXUtils.IOKit.IOPSCopyPowerSourcesInfo ();
             using (var list = new CFArray (OSXUtils.IOKit.IOPSCopyPowerSourcesList (data), false)) {
                 if (list.Count == 0) {
                     // no batteries - on "ac"
-                    rc = true;
+                    pluggedin = true;
                 } else {
                     foreach (var ps in list) {
                         using (var dict = new CFDictionary (OSXUtils.IOKit.IOPSGetPowerSourceDescription (data, ps))) {
                             if (dict.TryGetString ("Power Source State", ref state))
                             switch (state) {
-                                case "AC Power": rc = true; break;
-                                case "Battery Power": rc = false; break;
-                                default: rc = true; break;
+                                case "AC Power": pluggedin = true; break;
+                                case "Battery Power": pluggedin = false; break;
+                                default: pluggedin = true; break;
                             }
                         }
                     }
                 }
             }
             CoreFoundation.CFRelease (data);
-            return rc;
+            return pluggedin;
         }
 
         void _PreventIdleSleep (bool prevent, string reason)

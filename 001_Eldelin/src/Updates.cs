@@ -55,7 +55,7 @@ namespace Eldelin
 		public event Action<Updates> Changed;
 		public UpdateStatus Status { get { return _updatestatus; } }
 		public int? Progress { get { return _updateprogress; } }
-		public Version AvailableVersion { get { return _availableupdate == null ? (Version)null : _availableupdate.Version; } }
+		public Version AvailableVersion { get { return _availableupdate == null ? null : _availableupdate.Version; } }
 		public UpdateMode Mode {
 			get { return _mode; }
 			set { 
@@ -237,7 +237,7 @@ namespace Eldelin
 								_Update (UpdateStatus.Checking, null);
 								return true;
 							} else return false;
-						}, new TimeSpan(TimeSpan.TicksPerHour*24));
+						}, new TimeSpan(TimeSpan.TicksPerDay));
 					} catch(Exception e) {
 						Debug.WriteCritical("[appupdater] While preparing initial update check: " + e);
 					}

@@ -205,24 +205,24 @@ namespace Eldelin.LastFm {
                 sb.Append(b.ToString("x2"));
             }
 
-            StringBuilder url = new StringBuilder();
+            StringBuilder query = new StringBuilder();
             // Each parameter starts with '&', so the body or query string begins with a leading
             // '&'.
             foreach(QueryParameter p in parms) {
-                url.AppendFormat("&{0}={1}", p.Name, Eldelin.Utils.UrlEncode(p.Value));
+                query.AppendFormat("&{0}={1}", p.Name, Eldelin.Utils.UrlEncode(p.Value));
             }
 
             // api_sig is added after hashing, so it is never part of its own signature.
-            url.AppendFormat("&api_sig={0}", sb.ToString());
+            query.AppendFormat("&api_sig={0}", sb.ToString());
 
-            var dest = usepost ? rooturl : rooturl + "?" + url.ToString();
+            var dest = usepost ? rooturl : rooturl + "?" + query.ToString();
             return EasyHttp.QueryAsync(
                 usepost ? EasyHttp.HttpMethod.Post : EasyHttp.HttpMethod.Get,
                 new EasyHttp.Params {
                     Url = dest,
                     UserAgent = UserAgentStrings.ZalsabexExternal,
                     TimeOut = TimeSpan.FromSeconds(30),
-                    Content = usepost ? EasyHttp.ContentFromString(url.ToString(), "application/x-www-form-urlencoded") : null,
+                    Content = usepost ? EasyHttp.ContentFromString(query.ToString(), "application/x-www-form-urlencoded") : null,
                 }
             );
         }

@@ -73,7 +73,7 @@ namespace Zalsabex
 
             _bit_dns_enable_ipv4_preference = Eldelin.Bits.Get("zalsabex.base.dns_enable_ipv4_preference");
             _bit_dns_enable_ipv4_preference_dotnet = Eldelin.Bits.Get("zalsabex.base.dns_enable_ipv4_preference_dotnet");
-            _publicLookup = new LookupClient(new LookupClientOptions(PublicNameServers(Eldelin.Bits.Get("zalsabex.base.dns_public_servers"))) { Timeout = DnsQueryTimeout, MinimumCacheTimeout = TimeSpan.FromMinutes(5) });
+            _publicLookup = new LookupClient(new LookupClientOptions(PublicNameServers(Eldelin.Bits.Get("zalsabex.base.dns_public_servers"))) { Timeout = DnsQueryTimeout, MinimumCacheTimeout = MinTTL });
 
             try
             {
@@ -85,7 +85,7 @@ namespace Zalsabex
                         // Values that do not parse as an IP address are skipped, and the rest are
                         // still loaded.
                         if (IPAddress.TryParse((string)kv.Value, out addr))
-                            _last_known_good[(string)kv.Key] = addr;
+                            _last_known_good[kv.Key] = addr;
                     }
                     Log.WriteTrace(string.Format("loaded {0} last-known-good entries", _last_known_good.Count));
                 }
@@ -341,14 +341,12 @@ namespace Zalsabex
 				}).Forget();
                 if (dotnettask.Status == TaskStatus.RanToCompletion && dotnettask.Result.IsSuccess)
                 {
-                    var result = await dotnettask;
-                    return result;
+                    return await dotnettask;
                 }
 
                 if (publictask.Status == TaskStatus.RanToCompletion && publictask.Result.IsSuccess)
                 {
-                    var result = await publictask;
-                    return result;
+                    return await publictask;
                 }
 
                 return DnsResult.Failure;
