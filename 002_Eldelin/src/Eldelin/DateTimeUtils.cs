@@ -6,7 +6,7 @@ namespace Eldelin
 	{
 		public static long UtcToTimeT(this DateTime d)
 		{
-			return (long)(d - new DateTime (1970, 1, 1)).TotalSeconds;
+			return (long)(d - DateTime.UnixEpoch).TotalSeconds;
 		}
 	}
 }

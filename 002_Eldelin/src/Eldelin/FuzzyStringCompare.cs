@@ -19,7 +19,7 @@ namespace Eldelin
             {
                 return 100;
             }
-            return (Int32)(((Double)num_alike(a, b) / (a.Length + b.Length) * 100));
+            return (Int32)(num_alike(a, b) / (a.Length + b.Length) * 100);
         }
 
         public static Int32 CompareUnicode(String a, String b)
@@ -32,7 +32,7 @@ namespace Eldelin
                 return 100;
             }
 
-            return (Int32)(((Double)num_alike(a, b) / (a.Length + b.Length) * 100));
+            return (Int32)(num_alike(a, b) / (a.Length + b.Length) * 100);
         }
 
         /// <summary>
@@ -74,8 +74,8 @@ namespace Eldelin
                         }
                     default: break;
                 }
-                var cn = CharUnicodeInfo.GetUnicodeCategory(ch);
-                if (cn == UnicodeCategory.NonSpacingMark)
+                var category = CharUnicodeInfo.GetUnicodeCategory(ch);
+                if (category == UnicodeCategory.NonSpacingMark)
                 {
                     // combining mark, drop it
                     continue;
@@ -124,14 +124,14 @@ namespace Eldelin
                 }
             }
 
-            var w = b.ToString();
+            var stripped = b.ToString();
             // Punctuation is stripped only if over half the characters survive; "a.b" gives "ab",
             // length 2 > 1, so it is kept.
-            if (w.Length > s.Length / 2)
+            if (stripped.Length > s.Length / 2)
             {
                 // NOTE: less than half the characters were filtered, so the stripped string is
                 // better than something that's mostly garbage now.
-                s = w;
+                s = stripped;
             }
 
             return s.ToUpper();
@@ -160,52 +160,51 @@ namespace Eldelin
                 return in_string(a, b) >= 0 ? 2 : 0;
             }
 
-            var sb = find_gt_com(a, b);
-            if (sb == "")
+            var common = find_gt_com(a, b);
+            if (common == "")
             {
                 return 0;
             }
 
-            var sbl = sb.Length;
-            var sc = sbl * 2;
-            var sd = in_string(sb, a);
-            var se = sd + sbl;
-            var sf = in_string(sb, b);
-            var sg = sf + sbl;
-            var sh = ""; var si = "";
-            var sj = ""; var sk = "";
+            var common_len = common.Length;
+            var a_start = in_string(common, a);
+            var a_end = a_start + common_len;
+            var b_start = in_string(common, b);
+            var b_end = b_start + common_len;
+            var a_before = ""; var b_before = "";
+            var a_after = ""; var b_after = "";
 
-            if (sd > 0)
+            if (a_start > 0)
             {
-                sh = a.Substring(0, sd);
+                a_before = a.Substring(0, a_start);
             }
 
-            if (sf > 0)
+            if (b_start > 0)
             {
-                si = b.Substring(0, sf);
+                b_before = b.Substring(0, b_start);
             }
 
-            double score = sc;
+            double score = common_len * 2;
 
             // Adds half a point when the character after the match equals the match's last
             // character, and skips it.
-            if (se < a.Length && sb.EndsWith(a.Substring(se, 1)))
+            if (a_end < a.Length && common.EndsWith(a.Substring(a_end, 1)))
             {
-                se++;
+                a_end++;
                 score += 0.5;
             }
 
-            if (sg < b.Length && sb.EndsWith(b.Substring(sg, 1)))
+            if (b_end < b.Length && common.EndsWith(b.Substring(b_end, 1)))
             {
-                sg++;
+                b_end++;
                 score += 0.5;
             }
 
-            sj = a.Substring(se);
-            sk = b.Substring(sg);
+            a_after = a.Substring(a_end);
+            b_after = b.Substring(b_end);
 
-            score += num_alike(sh, si);
-            score += num_alike(sj, sk);
+            score += num_alike(a_before, b_before);
+            score += num_alike(a_after, b_after);
             return score;
         }
 
@@ -223,20 +222,20 @@ namespace Eldelin
 
             // Brute force over every substring of the shorter string; on equal lengths the
             // earliest wins.
-            var c2 = "";
+            var longest = "";
             for (int i = 0; i < a.Length; ++i)
             {
                 for (int j = i; j < a.Length; ++j)
                 {
                     var l = j - i + 1;
                     var s = a.Substring(i, l);
-                    if (in_string(s, b) != -1 && l > c2.Length)
+                    if (in_string(s, b) != -1 && l > longest.Length)
                     {
-                        c2 = s;
+                        longest = s;
                     }
                 }
             }
-            return c2;
+            return longest;
         }
 
         // NOTE - Compute Levenshtein distance using a 2D array: O(n*m) space complexity
@@ -249,7 +248,7 @@ namespace Eldelin
             {
                 return 100;
             }
-            return 100 - (Int32)((Double)levenshtein_distance(a, b) / (Double)Math.Max(a.Length, b.Length) * 100);
+            return 100 - (Int32)((Double)levenshtein_distance(a, b) / Math.Max(a.Length, b.Length) * 100);
         }
 
 
@@ -262,7 +261,7 @@ namespace Eldelin
             {
                 return 100;
             }
-            return 100 - (Int32)((Double)levenshtein_distance(a, b) / (Double)Math.Max(a.Length, b.Length) * 100);
+            return 100 - (Int32)((Double)levenshtein_distance(a, b) / Math.Max(a.Length, b.Length) * 100);
         }
 
 

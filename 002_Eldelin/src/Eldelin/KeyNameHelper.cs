@@ -51,8 +51,7 @@ namespace Eldelin
 
         public static void AppendKeyChar(char c, StringBuilder sb)
         {
-            var val = LookupKeyChar(c);
-            sb.Append(val);
+            sb.Append(LookupKeyChar(c));
         }
 
         /// <summary>
@@ -296,9 +295,7 @@ namespace Eldelin
                 }
             }
 
-            string ret = sb.ToString();
-
-            return ret;
+            return sb.ToString();
         }
 
         /// <summary>
@@ -372,39 +369,39 @@ namespace Eldelin
                     sb.Append(expand.Join(" "));
                 }
 
-                bool ispunct = false;
-                var sb1 = new StringBuilder();
-                var sb2 = new StringBuilder();
+                bool haspunct = false;
+                var spaced = new StringBuilder();
+                var joined = new StringBuilder();
 
                 foreach (var c in word)
                 {
                     if (Char.IsPunctuation(c))
                     {
-                        ispunct = true;
-                        sb1.Append(' ');
+                        haspunct = true;
+                        spaced.Append(' ');
                     }
                     else
                     {
-                        sb1.Append(c);
-                        sb2.Append(c);
+                        spaced.Append(c);
+                        joined.Append(c);
                     }
                 }
 
-                if (ispunct)
+                if (haspunct)
                 {
-                    var beforepunct = sb1.ToString().Trim();
-                    var afterpunct = sb2.ToString().Trim();
+                    var spacedword = spaced.ToString().Trim();
+                    var joinedword = joined.ToString().Trim();
 
                     // Variants that equal the word itself are skipped, so a word never appears
                     // twice.
-                    if (beforepunct.Length > 0 && beforepunct != word)
+                    if (spacedword.Length > 0 && spacedword != word)
                     {
-                        sb.Append(" " + beforepunct);
+                        sb.Append(" " + spacedword);
                     }
 
-                    if (afterpunct.Length > 0 && afterpunct != word)
+                    if (joinedword.Length > 0 && joinedword != word)
                     {
-                        sb.Append(" " + afterpunct);
+                        sb.Append(" " + joinedword);
                     }
                 }
             }

@@ -72,9 +72,9 @@ namespace Eldelin {
                 return string.Format("<circular {0}>", o.GetType().Name);
 
             var properties = new SortedDictionary<string, string>();
-            foreach (var i in _Hierarchy(t)) {
-                foreach (var pi in i.GetProperties(BindingFlags.Public | BindingFlags.Instance)) {
-                    var pi_name = ((MemberInfo)pi).Name;
+            foreach (var type in _Hierarchy(t)) {
+                foreach (var pi in type.GetProperties(BindingFlags.Public | BindingFlags.Instance)) {
+                    var pi_name = pi.Name;
                     // An indexer throws without arguments, so for enumerables the elements are
                     // listed instead.
                     if (pi_name == "Item"
@@ -99,8 +99,8 @@ namespace Eldelin {
                         properties[pi_name] = desc;
                     }
                 }
-                foreach (var f in i.GetFields(BindingFlags.Public | BindingFlags.Instance)) {
-                    var f_name = ((MemberInfo)f).Name;
+                foreach (var f in type.GetFields(BindingFlags.Public | BindingFlags.Instance)) {
+                    var f_name = f.Name;
                     if (!properties.ContainsKey(f_name)) {
                         string desc;
                         try {

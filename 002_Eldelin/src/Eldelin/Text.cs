@@ -75,22 +75,22 @@ namespace Eldelin
                 {
                     switch (c)
                     {
-                        case (char)'k':
+                        case 'k':
                             regexbuilder.Append(@"(k|Κ|κ)");
                             break;
-                        case (char)'l':
+                        case 'l':
                             regexbuilder.Append(@"(l|Ŀ|ŀ)");
                             break;
-                        case (char)'o':
+                        case 'o':
                             regexbuilder.Append(@"(o|Ø|ø)");
                             break;
-                        case (char)'z':
+                        case 'z':
                             regexbuilder.Append(@"(z|ſ)");
                             break;
-                        case (char)'!':
+                        case '!':
                             regexbuilder.Append(@"(!|¡)");
                             break;
-                        case (char)'?':
+                        case '?':
                             regexbuilder.Append(@"(" + Regex.Escape("?") + "|¿)");
                             break;
                         case '\'':
@@ -198,27 +198,27 @@ namespace Eldelin
 
         public static Match HighlightSearch(string needle, string haystack)
         {
-            Regex temp;
+            Regex regex;
             // The cache check compares references, not contents. An equal string held in a
             // different instance rebuilds the regex. A null needle hits the cache on first use,
             // and its stored null regex makes the method return null.
             if ((object)__last_search_needle == (object)needle)
             {
-                temp = __last_search_regex;
+                regex = __last_search_regex;
             }
             else
             {
                 __last_search_needle = needle;
-                temp = TextFilterHelper.GenerateKeyTextFilter(needle);
-                __last_search_regex = temp;
+                regex = TextFilterHelper.GenerateKeyTextFilter(needle);
+                __last_search_regex = regex;
             }
 
-            if (temp == null)
+            if (regex == null)
             {
                 return null;
             }
 
-            Match ret = temp.Match(haystack);
+            Match ret = regex.Match(haystack);
             if (ret.Success)
             {
                 return ret;

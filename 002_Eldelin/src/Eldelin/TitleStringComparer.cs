@@ -17,8 +17,8 @@ namespace Eldelin
             int ret = 0;
             while (i < x.Length && Char.IsDigit(x[i]))
             {
-                int t = (int)x[i] - (int)'0';
-                ret = ret * 10 + t;
+                int digit = x[i] - '0';
+                ret = ret * 10 + digit;
                 ++i;
             }
 

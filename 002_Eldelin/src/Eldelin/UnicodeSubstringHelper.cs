@@ -16,7 +16,7 @@ namespace Eldelin
         private static char _char_ToLower(char p)
         {
             if (p < 128)
-                return __lowertable[(int)p];
+                return __lowertable[p];
             return p; // don't do special casing
         }
 
