@@ -51,14 +51,14 @@ namespace Eldelin
             {
                 return;
             }
-            int x = stream.Read(buf,off,count);
-            if (x <= 0)
+            int nread = stream.Read(buf,off,count);
+            if (nread <= 0)
             {
                 throw new IOException("backpatch: short read");
             }
-            if (x != count)
+            if (nread != count)
             {
-                read_all(stream,buf,off + x,count - x);
+                read_all(stream,buf,off + nread,count - nread);
             }
         }
 
@@ -107,8 +107,8 @@ namespace Eldelin
                     { 
                         long off = Backpatch.read_be64(input);
                         // The whence byte maps 0, 1, 2 to Begin, Current, End.
-                        int what = Backpatch.read_byte(input);
-                        switch (what)
+                        int whence = Backpatch.read_byte(input);
+                        switch (whence)
                         {
                             case 0:
                                 output.Seek(off,SeekOrigin.Begin);
@@ -123,7 +123,7 @@ namespace Eldelin
                                 break;
 
                             default:
-                                throw new FormatException("backpatch: invalid whence " + what);
+                                throw new FormatException("backpatch: invalid whence " + whence);
                         }
                     } break;
 

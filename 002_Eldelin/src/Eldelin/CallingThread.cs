@@ -178,7 +178,7 @@ namespace Eldelin
                     // The timer fires on a pool thread. The callback is posted back to the
                     // captured context.
                     parent.Post(callback, name, stacktrace);
-                }, null, ms, -1);
+                }, null, ms, Timeout.Infinite);
 
                 _roottimer.Add(t);
             }

@@ -31,8 +31,8 @@ namespace Eldelin {
                         {
                             cb_invokeone(h);
                         },
-                        (string)null/*reason*/,
-                        (string)null/*dbgfile*/
+                        null/*reason*/,
+                        null/*dbgfile*/
                     );
                 }
                 else

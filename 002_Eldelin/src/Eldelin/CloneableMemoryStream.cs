@@ -69,7 +69,7 @@ namespace Eldelin
                 return 0;
             }
             System.Buffer.BlockCopy(this._buf, (int)this._position, buffer, offset, count);
-            this._position += (long)count;
+            this._position += count;
             return count;
 
         }

@@ -214,15 +214,15 @@ namespace Eldelin
             lock (_statslock) {
                 _workitemsprocessed = 0;
 
-                _totalproctime = 0.0f;
+                _totalproctime = 0.0;
                 // MaxValue makes the first recorded sample always become the minimum; until then
                 // the minimum reads MaxValue.
                 _minproctime = Double.MaxValue;
-                _maxproctime = 0.0f;
+                _maxproctime = 0.0;
 
-                _totalwaittime = 0.0f;
+                _totalwaittime = 0.0;
                 _minwaittime = Double.MaxValue;
-                _maxwaittime = 0.0f;
+                _maxwaittime = 0.0;
 
                 _queuedepth = 0;
                 _busythreads = 0;
@@ -290,13 +290,13 @@ namespace Eldelin
 
         long            _workitemsprocessed = 0;
 
-        double          _totalproctime = 0.0f;
+        double          _totalproctime = 0.0;
         double          _minproctime   = Double.MaxValue;
-        double          _maxproctime   = 0.0f;
+        double          _maxproctime   = 0.0;
 
-        double          _totalwaittime = 0.0f;
+        double          _totalwaittime = 0.0;
         double          _minwaittime   = Double.MaxValue;
-        double          _maxwaittime   = 0.0f;
+        double          _maxwaittime   = 0.0;
 
         int             _queuedepth = 0;
         int             _busythreads = 0;

@@ -44,7 +44,7 @@ namespace Eldelin
             double elapsedseconds = _timers[progress_key].ElapsedMilliseconds / 1000.0;
             // The cast truncates; for example, 50 records in 0.2 s gives 250/s. With zero elapsed
             // ms this is infinity, then cast to int.
-            int    avgrecspersecond = (int)((double)progress_count / elapsedseconds);
+            int    avgrecspersecond = (int)(progress_count / elapsedseconds);
 
             if (final) {
                 Debug.WriteTrace("[{0}] Finished processing {1:n0} {2} in {3} ({4:n0}/s).",
@@ -58,7 +58,7 @@ namespace Eldelin
                 if (_totalcount.TryGetValue(progress_key, out totalcount)) {
                     // If the rate truncates to 0, this divides by zero; with records remaining it
                     // gives infinity before the int cast. Progress past the total clamps to 0.
-                    double remainingseconds = (double)Math.Max(totalcount - progress_count, 0) / (double)avgrecspersecond;
+                    double remainingseconds = (double)Math.Max(totalcount - progress_count, 0) / avgrecspersecond;
                     Debug.WriteTrace("[{0}] {1:n0} {2} processed in {3} ({4:n0}/s). About {5} to go.",
                                      process_name,
                                      progress_count,

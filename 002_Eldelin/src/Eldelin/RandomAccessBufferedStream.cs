@@ -137,25 +137,25 @@ namespace Eldelin
 				_backingposition = _backing.Seek(off, SeekOrigin.Begin);
 			}
 
-			Block blk2 = new Block {
+			Block newblk = new Block {
 				    Offset = off,
 				    Buffer = Base.ByteBuffer.Get(_blocksize, false),
 			};
 
-			int sz = _backing.Read(blk2.Buffer.Data, 0, _blocksize);
+			int sz = _backing.Read(newblk.Buffer.Data, 0, _blocksize);
 			_backingposition += sz;
 			if (sz == 0) {
 				return null;
 			}
-			blk2.Length = sz;
+			newblk.Length = sz;
 
 			// Evicts the least recently used block to keep at most nblocks.
 			if (_blocks.Count == _nblocks) {
 				_blocks.RemoveAt(_blocks.Count - 1);
 			}
-			_blocks.Insert(0, blk2);
+			_blocks.Insert(0, newblk);
 
-			return blk2;
+			return newblk;
 		}
 
 		public override int Read(byte[] buffer, int offset, int count)

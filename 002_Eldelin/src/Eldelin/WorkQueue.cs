@@ -114,7 +114,7 @@ namespace Eldelin
                     return true;
                 }
 
-                if (towait > new TimeSpan(0)) {
+                if (towait > TimeSpan.Zero) {
                     if (Monitor.Wait(_lock, towait))
                     {
                         if (_hiq.Count != 0)
