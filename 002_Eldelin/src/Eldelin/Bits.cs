@@ -19,7 +19,7 @@ namespace Eldelin
 
         private static readonly Dictionary<string, Bit> _bits = new Dictionary<string, Bit>();
 
-        private static readonly HashSet<string> _requestbits = new HashSet<string>();
+        private static readonly HashSet<string> _requestprefixes = new HashSet<string>();
 
         private static readonly JDictionary _myinfo = new JDictionary();
 
@@ -41,7 +41,7 @@ namespace Eldelin
                 {
                     foreach (var kvp in (JDictionary) JSON.JsonDecode(reg.String))
                     {
-                        var key = (string) kvp.Key;
+                        var key = kvp.Key;
                         var val = kvp.Value;
                         Bit bit;
                         if (_bits.TryGetValue(key, out bit))
@@ -97,7 +97,7 @@ namespace Eldelin
         {
             lock (_lock)
             {
-                _requestbits.Add(s);
+                _requestprefixes.Add(s);
             }
         }
 
@@ -105,7 +105,7 @@ namespace Eldelin
         {
             lock (_lock)
             {
-                return _requestbits.Remove(s);
+                return _requestprefixes.Remove(s);
             }
         }
 
@@ -208,7 +208,7 @@ namespace Eldelin
 
                 // Names added through AddRequestPrefix are joined with commas as the final URL
                 // segment.
-                p.Url = "https://bits.vendor.example/1/q/" + (_requestbits.ToArray().Join(","));
+                p.Url = "https://bits.vendor.example/1/q/" + (_requestprefixes.ToArray().Join(","));
                 p.Content = EasyHttp.ContentFromJSON(_myinfo);
                 if (_myinfo.TryGetValue("zalsabex_auth_token", out object token) && token is string)
                 {
@@ -247,14 +247,14 @@ namespace Eldelin
                         foreach (var kvp in bits)
                         {
                             Bit bit;
-                            if (_bits.TryGetValue((string) kvp.Key, out bit))
+                            if (_bits.TryGetValue(kvp.Key, out bit))
                             {
                                 bit.Set(kvp.Value);
                             }
                             else
                             {
-                                bit = new Bit((string) kvp.Key, kvp.Value);
-                                _bits[(string) kvp.Key] = bit;
+                                bit = new Bit(kvp.Key, kvp.Value);
+                                _bits[kvp.Key] = bit;
                             }
                         }
 

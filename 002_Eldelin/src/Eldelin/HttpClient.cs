@@ -181,26 +181,26 @@ namespace Eldelin {
         /// that does not start with "Content-", so other header names are left in the part body.
         /// </summary>
         static void _AdvancePastHeaders(ByteBuffer bytes, ref int index) {
-            byte[] ContentTypeBytes = UTF8Encoding.UTF8.GetBytes("Content-");
-            int CBYTES = ContentTypeBytes.Length;
+            byte[] ContentPrefixBytes = UTF8Encoding.UTF8.GetBytes("Content-");
+            int ContentPrefixLength = ContentPrefixBytes.Length;
             int headerstart = index;
             int length = bytes.Length;
 
             bool notdone = true;
             while (notdone) {
-                for (var i = 0; i < CBYTES && notdone; i++)
+                for (var i = 0; i < ContentPrefixLength && notdone; i++)
                     if (i + headerstart >= length ||
-                        bytes.Data[i + headerstart] != ContentTypeBytes[i])
+                        bytes.Data[i + headerstart] != ContentPrefixBytes[i])
                         notdone = false;
                 if (notdone) {
-                    index += CBYTES;
-                    bool foundlineending = false;
-                    bool foundnewline = false;
-                    while ((!foundnewline || !foundlineending) && index < length) {
+                    index += ContentPrefixLength;
+                    bool foundcr = false;
+                    bool foundlf = false;
+                    while ((!foundlf || !foundcr) && index < length) {
                         if (bytes.Data[index] == '\n')
-                            foundnewline = true;
+                            foundlf = true;
                         else if (bytes.Data[index] == '\r')
-                            foundlineending = true;
+                            foundcr = true;
                         index++;
                     }
                 }
@@ -398,9 +398,9 @@ namespace Eldelin {
 
             var parts = new List<ByteBuffer>();
 
-            byte[] OtherBoundaryMatchString =
+            byte[] BoundaryMatchString =
                 UTF8Encoding.UTF8.GetBytes("--" + boundary);
-            int BoundaryMatchStringLength = OtherBoundaryMatchString.Length;
+            int BoundaryMatchStringLength = BoundaryMatchString.Length;
             int bufferstartindex = 0;
             int bufferendindex = 0;
             int datalength = data.Length;
@@ -414,7 +414,7 @@ namespace Eldelin {
                 // byte after where this attempt began.
                 while (matchindex < BoundaryMatchStringLength &&
                        databufferindex < datalength &&
-                       data.Data[databufferindex] == OtherBoundaryMatchString[matchindex]) {
+                       data.Data[databufferindex] == BoundaryMatchString[matchindex]) {
                     ++matchindex;
                     ++databufferindex;
                 }

@@ -48,17 +48,17 @@ namespace Eldelin
         };
 
         private _State _state;
-        private MulticastSocketHelper _sock;
+        private MulticastSocketHelper _multicast;
         private readonly object _lock = new object();
 
         public event LogMessageReceivedDelegate LogMessageReceived;
 
         public LogMessageReceiver()
         {
-            _sock = new MulticastSocketHelper(new IPEndPoint(IPAddress.Parse(@"239.255.255.248"),9002));
+            _multicast = new MulticastSocketHelper(new IPEndPoint(IPAddress.Parse(@"239.255.255.248"),ZalsabexPorts.SOOC_LOG));
             // Sockets are bound in the constructor, so Start only begins receiving on the sockets
             // that exist at that moment.
-            _sock.Bind();
+            _multicast.Bind();
         }
 
         public void Start()
@@ -72,7 +72,7 @@ namespace Eldelin
                 _state = _State.Running;
             }
 
-            foreach (var sock in _sock.Sockets)
+            foreach (var sock in _multicast.Sockets)
             {
                 // Each socket gets its own 32 KB buffer; longer datagrams fail that receive and
                 // end the loop.
@@ -91,7 +91,7 @@ namespace Eldelin
                 EndPoint remoteep = new IPEndPoint(IPAddress.Any, 0);
                 try
                 {
-                    sock.BeginReceiveFrom(readbuf, 0, readbuf.Length, 0, ref remoteep, ar =>
+                    sock.BeginReceiveFrom(readbuf, 0, readbuf.Length, SocketFlags.None, ref remoteep, ar =>
                             {
                                 try
                                 {
@@ -163,7 +163,7 @@ namespace Eldelin
                     Stop();
                 }
                 _state = _State.Disposed;
-                _sock.Dispose();
+                _multicast.Dispose();
             }
         }
 

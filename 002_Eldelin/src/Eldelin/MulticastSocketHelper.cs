@@ -62,9 +62,7 @@ namespace Eldelin
                     // by address.
                     if (!_networkadapters.ContainsKey(curaddr))
                     {
-                        int? v;
-                        v = null;
-                        _networkadapters[curaddr] = new NetworkAdapter { Address = curaddr, Index = v };
+                        _networkadapters[curaddr] = new NetworkAdapter { Address = curaddr, Index = null };
                     }
                 }
 
@@ -164,14 +162,12 @@ namespace Eldelin
                                 s.SetSocketOption(SocketOptionLevel.IP,
                                     SocketOptionName.MulticastInterface,
                                     index);
-                                ;
                             }
                             else
                             {
                                 s.SetSocketOption(SocketOptionLevel.IP,
                                     SocketOptionName.MulticastInterface,
                                     na.Address.GetAddressBytes());
-                                ;
                             }
                         }
                         catch (Exception e)
@@ -209,7 +205,6 @@ namespace Eldelin
                     {
                         throw new ObjectDisposedException("MulticastOption");
                     }
-                    r = new List<Socket>();
                     foreach (var na in _networkadapters.Values)
                     {
                         if (na.RecvSocket != null)

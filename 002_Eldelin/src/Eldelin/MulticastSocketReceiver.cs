@@ -52,7 +52,7 @@ namespace Eldelin
                     if (na.SendSocket != null)
                     {
                         // Sends are fire-and-forget; errors on completion are dropped.
-                        na.SendSocket.BeginSendTo(bs, 0, bs.Length, 0, _ep,
+                        na.SendSocket.BeginSendTo(bs, 0, bs.Length, SocketFlags.None, _ep,
                             ar =>
                             {
                                 try { na.SendSocket.EndSendTo(ar); }
@@ -78,8 +78,8 @@ namespace Eldelin
                     return;
                 }
 
-                EndPoint remoteep = new IPEndPoint(0, 0);
-                sock.BeginReceiveFrom(buf, 0, buf.Length, 0, ref remoteep, ar =>
+                EndPoint remoteep = new IPEndPoint(IPAddress.Any, 0);
+                sock.BeginReceiveFrom(buf, 0, buf.Length, SocketFlags.None, ref remoteep, ar =>
                 {
                     try
                     {
@@ -94,7 +94,7 @@ namespace Eldelin
                         try
                         {
                             int rx = 0;
-                            EndPoint sender = new IPEndPoint(0, 0);
+                            EndPoint sender = new IPEndPoint(IPAddress.Any, 0);
                             rx = sock.EndReceiveFrom(ar, ref sender);
                             // Handlers are given the shared buffer, which the next receive
                             // overwrites, so they must copy the bytes during the call.

@@ -11,10 +11,10 @@ namespace Eldelin
 	public class IPAddresses {
 		const string LibraryName = "dalrivik";
 
-		[DllImport ("dalrivik")]
+		[DllImport (LibraryName)]
 		static extern int unix_get_ips_with_netmasks(IntPtr outbuf);
 
-		[DllImport ("dalrivik")]
+		[DllImport (LibraryName)]
 		static extern int osx_get_arp_ips(IntPtr outbuf);
 
 		/// <summary>
@@ -81,7 +81,7 @@ namespace Eldelin
 			var tuples = new List<Tuple<IPAddress, IPAddress>>();
 			NetworkInterface[] ifaces = NetworkInterface.GetAllNetworkInterfaces();
 			if (null == ifaces || 1 > ifaces.Length) {
-				return tuples.ToArray();;
+				return tuples.ToArray();
 			}
 
 			foreach (NetworkInterface iface in ifaces)
@@ -102,7 +102,7 @@ namespace Eldelin
 			var addrs = new List<IPAddress>();
 			NetworkInterface[] allinterfaces = NetworkInterface.GetAllNetworkInterfaces();
 			if (null == allinterfaces || 1 > allinterfaces.Length) {
-				return addrs.ToArray();;
+				return addrs.ToArray();
 			}
 			foreach (NetworkInterface iface in allinterfaces)
 			{
@@ -130,7 +130,7 @@ namespace Eldelin
 				long addr = 0;
 				// Byte 0 goes to the low bits, which IPAddress(long) treats as the first octet. So
 				// bytes 0A 00 00 01 give 10.0.0.1.
-				addr |= (byte)Marshal.ReadByte(buf, i++);
+				addr |= Marshal.ReadByte(buf, i++);
 				addr |= (uint)(Marshal.ReadByte(buf, i++) << 8);
 				addr |= (uint)(Marshal.ReadByte(buf, i++) << 16);
 				addr |= (uint)(Marshal.ReadByte(buf, i++) << 24);
@@ -140,7 +140,7 @@ namespace Eldelin
 			Marshal.FreeHGlobal(buf);
 
 			// The HashSet drops duplicate entries from the neighbour table.
-			return addrs.ToList ().ToArray();
+			return addrs.ToArray();
 		}
 
 		/// <summary>
@@ -157,17 +157,17 @@ namespace Eldelin
 			// First loop through the list of IP addresses and see if the one the client
 			// says it's using belongs to us. If so, use that address
 			var subnets = GetSubNets();
-			foreach (var addrinfo in subnets) {
-				if (addrinfo.Item1.Equals(clientip)) {
+			foreach (var subnet in subnets) {
+				if (subnet.Item1.Equals(clientip)) {
 					local_iface = clientip;
 					return true;
 				}
 			}
 
 			// then compare it to our list of subnets the other way around until we get a match
-			foreach (var addrinfo in subnets) {
-				var ourip = addrinfo.Item1;
-				var mask = addrinfo.Item2.GetAddressBytes();
+			foreach (var subnet in subnets) {
+				var ourip = subnet.Item1;
+				var mask = subnet.Item2.GetAddressBytes();
 				var sub_net = ourip.GetAddressBytes();
 				for (int i = 0; i < sub_net.Length; i++)
 					sub_net[i] = (byte)(mask[i] & sub_net[i]);
@@ -194,7 +194,7 @@ namespace Eldelin
 	public class NetInfo {
 		const string LibraryName = "dalrivik";
 
-		[DllImport ("dalrivik")]
+		[DllImport (LibraryName)]
 		static extern IntPtr osx_get_mac_address();
 
 		public static string GetPhysicalAddress() {

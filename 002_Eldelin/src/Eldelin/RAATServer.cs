@@ -24,11 +24,11 @@ namespace Eldelin
             get {
                 if (String.IsNullOrEmpty(Base.Utils.AppNameModifier))
                 {
-                    return 9004;
+                    return ZalsabexPorts.ROONBRIDGEREFCOUNT;
                 }
                 if (Base.Utils.AppNameModifier == "-dev")
                 {
-                    return 9005;
+                    return ZalsabexPorts.ROONBRIDGEREFCOUNT_DEV;
                 }
                 if (Base.Utils.AppNameModifier == "-dsd2")
                 {

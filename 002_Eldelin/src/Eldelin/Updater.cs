@@ -32,7 +32,7 @@ namespace Eldelin
 	 */
 	public class Updater
 	{
-		public static Updater Instance { get { return Singleton.i; } }
+		public static Updater Instance { get { return Singleton.instance; } }
 
 		public static bool ConfigIsHeadless { get; set; }
 
@@ -422,11 +422,11 @@ namespace Eldelin
 
 				try
 				{
-					using (var response2 = (HttpWebResponse)wr.GetResponse())
+					using (var response = (HttpWebResponse)wr.GetResponse())
 					{
-						if (response2.StatusCode == HttpStatusCode.OK)
+						if (response.StatusCode == HttpStatusCode.OK)
 						{
-							using (var stream = new StreamReader(response2.GetResponseStream()))
+							using (var stream = new StreamReader(response.GetResponseStream()))
 							{
 								int version = -1;
 								string displayversion = null;
@@ -484,7 +484,7 @@ namespace Eldelin
 
 							return true;
 						}
-						else if (response2.StatusCode == HttpStatusCode.NoContent)
+						else if (response.StatusCode == HttpStatusCode.NoContent)
 						{
 							return false; // no update available
 						}
@@ -556,11 +556,11 @@ namespace Eldelin
 
 		private class Singleton
 		{
-			internal static readonly Updater i;
+			internal static readonly Updater instance;
 
 			static Singleton()
 			{
-				i = new Updater();
+				instance = new Updater();
 			}
 		}
 	}

@@ -20,7 +20,7 @@ namespace Eldelin.SOOD
         static HashSet<Timer> timers = new HashSet<Timer>();
 
         const string SOOD_MULTICAST_IP_ADDRESS = "239.255.90.90";
-        const int SOOD_PORT = 9003;
+        const int SOOD_PORT = ZalsabexPorts.SOOD;
 
         class Interface
         {
@@ -47,13 +47,13 @@ namespace Eldelin.SOOD
         class Reader
         {
             private Socket _sock;
-            private Read2CB _cb2;
+            private ReadCallback _callback;
             byte[] _buffer = new byte[32768];
-            public delegate void Read2CB(Socket s, IPEndPoint endpoint, byte[] bytes, int cnt);
-            internal Reader(Socket sock, Read2CB cb)
+            public delegate void ReadCallback(Socket s, IPEndPoint endpoint, byte[] bytes, int cnt);
+            internal Reader(Socket sock, ReadCallback cb)
             {
                 _sock = sock;
-                _cb2 = cb;
+                _callback = cb;
                 _start();
             }
             void _start()
@@ -80,10 +80,10 @@ namespace Eldelin.SOOD
                 catch (Exception e)
                 {
                     Log.WriteDebug("UDP Exception in BeginReceiveFrom: {0}", e.ToString());
-                    if (_cb2 != null)
+                    if (_callback != null)
                     {
-                        _cb2(_sock, null, null, 0);
-                        _cb2 = null;
+                        _callback(_sock, null, null, 0);
+                        _callback = null;
                     }
                 }
             }
@@ -104,12 +104,11 @@ namespace Eldelin.SOOD
                     }
 
                     bsz = _sock.EndReceiveFrom(ar, ref ep);
-                    byte[] r_bytes = _buffer;
-                    if (_cb2 != null)
+                    if (_callback != null)
                     {
                         // An empty datagram is skipped; the socket reads on.
                         if (bsz != 0)
-                            _cb2(_sock, (IPEndPoint)ep, r_bytes, bsz);
+                            _callback(_sock, (IPEndPoint)ep, _buffer, bsz);
                         _start();
 
                         return;
@@ -120,16 +119,16 @@ namespace Eldelin.SOOD
                     Log.WriteDebug("UDP Exception in EndReceiveFrom: {0}", e.ToString());
                 }
 
-                if (_cb2 != null)
+                if (_callback != null)
                 {
-                    _cb2(_sock, null, null, 0);
-                    _cb2 = null;
+                    _callback(_sock, null, null, 0);
+                    _callback = null;
                 }
 
             }
             public void Dispose()
             {
-                _cb2 = null;
+                _callback = null;
             }
         }
 
@@ -356,8 +355,7 @@ namespace Eldelin.SOOD
             map = new Dictionary<string, string>(map);
 
             map["_tid"] = tid.ToString();
-            byte[] b = Utils.Build(82, map);
-            _SendUnicast(sock, b, endpoint);
+            _SendUnicast(sock, Utils.Build(82, map), endpoint);
         }
         void SendToIps(bool trickle, byte[] buf, IEnumerable<IPAddress> ips, Action done_scanning_callback)
         {
@@ -793,7 +791,7 @@ namespace Eldelin.SOOD
 		            }, null);
                 }
 			}
-			, null, ms, -1);
+			, null, ms, Timeout.Infinite);
 			lock(timers) {
 				timers.Add(t);
 			}

@@ -10,8 +10,8 @@ namespace Eldelin.SOOD
         /// <summary>
         /// A SOOD packet as Connection.ev_read reads it: "SOOD", version 2, the type byte (0x51
         /// query, 0x52 response), then for each entry a 1-byte key length, the UTF-8 key, a 2-byte
-        /// big-endian value length (0xffff for null) and the UTF-8 value. There is no end marker,
-        /// since a zero key length makes the reader drop the packet. Keys must be 1 to 255 bytes
+        /// big-endian value length (0xffff for null) and the UTF-8 value. No end marker is written;
+        /// the reader also takes a zero key length as the packet's end. Keys must be 1 to 255 bytes
         /// and values shorter than 65535 bytes.
         /// </summary>
         public static byte[] Build(int type, Dictionary<string, string> map)
