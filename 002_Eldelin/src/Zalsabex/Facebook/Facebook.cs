@@ -222,20 +222,20 @@ namespace Zalsabex.Facebook
 
 		public async Task<Result<JDictionary>> PostPhoto(Stream s, string caption, CancellationToken canceltoken)
 		{
-			var pp = new MultiPartFormContent();
-			pp.Add(ContentFromStream(s), "source", "image");
+			var form = new MultiPartFormContent();
+			form.Add(ContentFromStream(s), "source", "image");
 			if (caption != null) {
 				var c = ContentFromString(caption);
 				// Builds the caption part by hand with its own Content-Disposition header, so that
 				// it goes into the multipart body as the form field "caption".
 				c.Headers.Add("Content-Disposition", String.Format("form-data; name={0}", "caption"));
-				pp.Add(c);
+				form.Add(c);
 			}
 			
 			var p = new Params() {
 				Url = photoUrl,
 				Authorization = "OAuth "+_accesstoken,
-				Content = pp,
+				Content = form,
 			};
 
 			using (var hres = await EasyHttp.QueryAsync(HttpMethod.Post, p, canceltoken))

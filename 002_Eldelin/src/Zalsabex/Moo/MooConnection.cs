@@ -115,14 +115,14 @@ namespace Zalsabex.Moo {
             }
         }
 
-        private void HandleResponse(MooMessage m, bool rem) {
+        private void HandleResponse(MooMessage m, bool complete) {
             MooMessageDelegate cb;
             lock (_lock) {
                 // A reply whose id is not outstanding, including one after its COMPLETE, counts as
                 // a protocol violation.
                 if (!_outstanding.TryGetValue(m.RequestId, out cb))
                     throw new MooProtocolViolationException(string.Format("received response for non-outstanding request id '{0}'", m.RequestId));
-                if (rem) _outstanding.Remove(m.RequestId);
+                if (complete) _outstanding.Remove(m.RequestId);
             }
             Post(() => cb(m));
         }
@@ -220,11 +220,11 @@ namespace Zalsabex.Moo {
 
                 _isdisconnected = true;
 
-                // Pending outgoing requests get a null message, which marks them failed by
-                // disconnect.
-                foreach (var cx in _cxs) cx.OnDisconnected(reason);
                 // Disconnect handling runs at most once, because of the _isdisconnected check
                 // above.
+                foreach (var cx in _cxs) cx.OnDisconnected(reason);
+                // Pending outgoing requests get a null message, which marks them failed by
+                // disconnect.
                 foreach (var cb in _outstanding.Values) Post(() => cb(null));
 
                 _outstanding.Clear();

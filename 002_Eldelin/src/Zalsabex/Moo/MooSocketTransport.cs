@@ -119,13 +119,13 @@ namespace Zalsabex.Moo {
                 if (_readcount == 0)
                     return null; // EOF
 
-                int readyet;
-                // readyet is how many bytes the parser took; they are consumed even when the
+                int consumed;
+                // consumed is how many bytes the parser took; they are consumed even when the
                 // message is still incomplete, because the parser keeps the partial state.
-                var complete = _parser.Feed(_readbuf, _readoff, _readcount, out readyet, out m);
+                var complete = _parser.Feed(_readbuf, _readoff, _readcount, out consumed, out m);
 
-                _readoff += readyet;
-                _readcount -= readyet;
+                _readoff += consumed;
+                _readcount -= consumed;
 
                 if (complete)
                     return m;
