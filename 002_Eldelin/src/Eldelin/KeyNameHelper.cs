@@ -87,7 +87,7 @@ namespace Eldelin
                         (i >= 256 && i <= 261) || // latin extended A                        
                         (i >= 461 && i <= 462) || // latin extended A                        
                         (i >= 478 && i <= 481) || // latin extended A                        
-                        (i >= 506 && i <= 507) || // 2122 mixed back // latin extended B                        
+                        (i >= 506 && i <= 507) || // latin extended B                        
                         (i >= 512 && i <= 515)) // latin extended B                        
                 {
                     sb.Append('a');
